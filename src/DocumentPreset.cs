@@ -18,9 +18,9 @@ public sealed record DocumentPresetDefinition(
     int Columns = 0)
 {
     /// <summary>
-    /// Only the TriFold, ClassicDl and FlatDl kinds count as folds.
+    /// Only the HalfFold, ZFold and RollFold kinds count as folds.
     /// </summary>
-    public bool IsFold => Kind is DocumentPresetKind.TriFold or DocumentPresetKind.ClassicDl or DocumentPresetKind.FlatDl;
+    public bool IsFold => Kind is DocumentPresetKind.HalfFold or DocumentPresetKind.ZFold or DocumentPresetKind.RollFold;
     /// <summary>
     /// Example: 210 × 297 mm, or 99.5 × 210 mm, since trailing zeros are dropped.
     /// </summary>

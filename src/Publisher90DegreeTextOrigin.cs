@@ -11,6 +11,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
+using JalveLorDesignObjectType = CaldeVio.DesignObjectType;
 
 namespace CaldeVio;
 
@@ -39,7 +40,7 @@ internal static class Publisher90DegreeTextOrigin
         // also returns false.
         if (model is not
             {
-                Type: JalveLorDesignObjectType.RichText,
+                Type: JalveLorDesignObjectType.Text,
                 RichTextCompleteLineFit: true,
                 RichTextPagePaddingMm: 0,
                 FlipHorizontal: false,

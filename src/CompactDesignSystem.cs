@@ -1,0 +1,9 @@
+/*
+ * Design constants of the compact editor theme. LegacyPubImportService.16.cs opens this class under
+ * the alias Palette but uses no member of it, so it is empty.
+ */
+namespace CaldeVio.Models;
+
+public static class CompactDesignSystem
+{
+}

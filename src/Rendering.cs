@@ -1,0 +1,2 @@
+namespace CaldeVio.Rendering;
+internal static class RenderingNamespaceMarker { }
