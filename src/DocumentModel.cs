@@ -29,6 +29,9 @@ public sealed class JalveLorDocument
     public List<DocumentTextStyle> TextStyles { get; set; } = [];
     public DocumentImportMetadata? ImportMetadata { get; set; }
     public DocumentPrintSettings PrintSettings { get; set; } = new();
+
+    /// <summary>A blank document of one page of the given size.</summary>
+    public static JalveLorDocument Create(double widthMm, double heightMm) => new() { Pages = [new PageModel { Name = "Page 1", WidthMm = widthMm, HeightMm = heightMm }] };
 }
 
 public sealed class PageModel

@@ -518,13 +518,13 @@ public partial class MainWindow
         var menu = new ContextMenu();
         void add(string text, string code)
         {
-            var item = new MenuItem { Header = text, IsChecked = string.Equals(_settings?.Language, code, StringComparison.OrdinalIgnoreCase) };
+            var item = new MenuItem { Header = text, IsChecked = string.Equals(_settings?.LanguageCode, code, StringComparison.OrdinalIgnoreCase) };
             item.Click += (_, _) =>
             {
                 if (_settings is null) return;
                 // Only the language code is stored. Any code other than "en" gets a notice that
                 // the controls stay in English.
-                _settings.Language = code;
+                _settings.LanguageCode = code;
                 SettingsStore.Save(_settings);
                 MessageBox.Show(code == "en" ? "JalveLor uses the built-in English interface."
                     : "Interface translations have been prepared so designers can send updated wording and context. JalveLor currently keeps the controls in English until approved translations are applied.",
