@@ -25,6 +25,12 @@ public sealed record DocumentPresetDefinition(
     /// Example: 210 × 297 mm, or 99.5 × 210 mm, since trailing zeros are dropped.
     /// </summary>
     public string Dimensions => $"{WidthMm:0.##} × {HeightMm:0.##} mm";
+
+    /// <summary>A preset with its own page margin, such as the blank document's zero.</summary>
+    public DocumentPresetDefinition(string id, string name, string category, DocumentPresetKind kind, double widthMm, double heightMm, double marginMm)
+        : this(id, name, category, kind, widthMm, heightMm) => MarginMm = marginMm;
+
+    public double? MarginMm { get; init; }
 }
 
 /// <summary>

@@ -6,6 +6,7 @@
  */
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -148,8 +149,6 @@ public partial class MainWindow
             if (ReferenceEquals(node, ancestor)) return true;
         return false;
     }
-
-    private static bool IsVirtualPrinterName(string? name) => IsPdfPrinterIdentity(name);
     #endregion
 
     #region Geometry and type helpers
@@ -384,6 +383,9 @@ public partial class MainWindow
     #endregion
 
     #region Selection and editing commands
+    /// <summary>Makes the item the only selected one.</summary>
+    private void SelectItem(DesignerItem item) => SelectItem(item, false);
+
     private void ClearSelection()
     {
         foreach (var item in _selected.ToList()) item.SetSelected(false);
@@ -691,7 +693,97 @@ public partial class MainWindow
             if (!string.IsNullOrWhiteSpace(folder) && Directory.Exists(folder)) return folder;
         return Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
     }
+    #endregion
 
-    private string GetPublisherInitialFolder() => GetInitialFolder();
+    #region Printer Properties sheet
+    private enum PrinterPropertiesResult { Ok, Cancelled, Failed }
+
+    /// <summary>
+    /// The printer driver's own Properties sheet (winspool DocumentProperties), started from the
+    /// stored DEVMODE, else from the stored ticket. On OK it gives the edited ticket and the
+    /// driver's DEVMODE; Failed means the sheet could not be shown, so the caller can fall back.
+    /// </summary>
+    private static class NativePrinterProperties
+    {
+        private const int DmOutBuffer = 2, DmInPrompt = 4, DmInBuffer = 8, IdOk = 1, IdCancel = 2;
+        private const int DevModeSizeOffset = 68, DevModeExtraOffset = 70;
+
+        [DllImport("winspool.drv", EntryPoint = "OpenPrinterW", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool OpenPrinter(string printerName, out IntPtr printer, IntPtr defaults);
+
+        [DllImport("winspool.drv", SetLastError = true)]
+        private static extern bool ClosePrinter(IntPtr printer);
+
+        [DllImport("winspool.drv", EntryPoint = "DocumentPropertiesW", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern int DocumentProperties(IntPtr owner, IntPtr printer, string deviceName, IntPtr output, IntPtr input, int mode);
+
+        internal static PrinterPropertiesResult Show(Window owner, System.Printing.PrintQueue queue, System.Printing.PrintTicket? ticket,
+            string? rawDevModeBase64, out System.Printing.PrintTicket? updatedTicket, out string? rawDevMode, out string? error)
+        {
+            updatedTicket = null; rawDevMode = null; error = null;
+            IntPtr printer = IntPtr.Zero, input = IntPtr.Zero, output = IntPtr.Zero;
+            try
+            {
+                string name = queue.FullName;
+                byte[]? start = WholeDevMode(Decode(rawDevModeBase64));
+                if (start is null && ticket is not null)
+                {
+                    using var converter = new System.Printing.Interop.PrintTicketConverter(name, System.Printing.Interop.PrintTicketConverter.MaxPrintSchemaVersion);
+                    start = WholeDevMode(converter.ConvertPrintTicketToDevMode(ticket, System.Printing.Interop.BaseDevModeType.UserDefault));
+                }
+                if (!OpenPrinter(name, out printer, IntPtr.Zero))
+                {
+                    error = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()).Message;
+                    return PrinterPropertiesResult.Failed;
+                }
+                int size = DocumentProperties(IntPtr.Zero, printer, name, IntPtr.Zero, IntPtr.Zero, 0);
+                if (size <= 0) { error = "The printer driver did not give the size of its settings."; return PrinterPropertiesResult.Failed; }
+                output = Marshal.AllocHGlobal(size);
+                int mode = DmInPrompt | DmOutBuffer;
+                if (start is not null)
+                {
+                    input = Marshal.AllocHGlobal(start.Length);
+                    Marshal.Copy(start, 0, input, start.Length);
+                    mode |= DmInBuffer;
+                }
+                int answer = DocumentProperties(new WindowInteropHelper(owner).Handle, printer, name, output, input, mode);
+                if (answer == IdCancel) return PrinterPropertiesResult.Cancelled;
+                if (answer != IdOk) { error = "The printer driver could not show its Properties."; return PrinterPropertiesResult.Failed; }
+                var copy = new byte[size];
+                Marshal.Copy(output, copy, 0, size);
+                byte[] devMode = WholeDevMode(copy) ?? copy;
+                using (var converter = new System.Printing.Interop.PrintTicketConverter(name, System.Printing.Interop.PrintTicketConverter.MaxPrintSchemaVersion))
+                    updatedTicket = converter.ConvertDevModeToPrintTicket(devMode);
+                rawDevMode = Convert.ToBase64String(devMode);
+                return PrinterPropertiesResult.Ok;
+            }
+            catch (Exception ex)
+            {
+                ErrorLogger.Log("Printer Properties", ex);
+                error = ex.Message;
+                return PrinterPropertiesResult.Failed;
+            }
+            finally
+            {
+                if (input != IntPtr.Zero) Marshal.FreeHGlobal(input);
+                if (output != IntPtr.Zero) Marshal.FreeHGlobal(output);
+                if (printer != IntPtr.Zero) ClosePrinter(printer);
+            }
+        }
+
+        private static byte[]? Decode(string? base64)
+        {
+            if (string.IsNullOrWhiteSpace(base64)) return null;
+            try { return Convert.FromBase64String(base64); } catch (FormatException) { return null; }
+        }
+
+        /// <summary>The DEVMODE cut to its own length (dmSize + dmDriverExtra), or null when the bytes are not one.</summary>
+        private static byte[]? WholeDevMode(byte[]? bytes)
+        {
+            if (bytes is null || bytes.Length < DevModeExtraOffset + 2) return null;
+            int length = BitConverter.ToUInt16(bytes, DevModeSizeOffset) + BitConverter.ToUInt16(bytes, DevModeExtraOffset);
+            return length < DevModeExtraOffset + 2 || length > bytes.Length ? null : bytes[..length];
+        }
+    }
     #endregion
 }

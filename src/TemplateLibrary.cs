@@ -47,7 +47,7 @@ public sealed class TemplateLibraryService
     public TemplateLibraryService(string? bundledFolder, string? userFolder)
     {
         _bundledFolder = bundledFolder ?? Path.Combine(AppContext.BaseDirectory, "Templates");
-        _userFolder = userFolder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CaldeVio", "Templates");
+        _userFolder = userFolder ?? Path.Combine(SettingsStore.AppFolder, "Templates");
     }
 
     public static JalveLorDocument CreateIndependentDocument(JalveLorDocument source) =>
