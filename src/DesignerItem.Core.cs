@@ -299,8 +299,12 @@ public sealed partial class DesignerItem : ContentControl
         return lower;
     }
 
-    /// <summary>Keyboard and new-box entry: select selects all, clearImmediately empties the text, newBox skips the first fit.</summary>
-    public void BeginTextEdit(bool select, bool clearImmediately, bool newBox = false)
+    /// <summary>
+    /// Keyboard and new-box entry: select selects all, clearImmediately empties the text, newBox skips
+    /// the first fit. Ranked below the (selectAll, fitToContent) overload, so calls both fit keep going there.
+    /// </summary>
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(-1)]
+    public void BeginTextEdit(bool select, bool clearImmediately = false, bool newBox = false)
     {
         BeginTextEdit(selectAll: select || clearImmediately, fitToContent: !newBox);
         if (clearImmediately && _editingText && TextEditor is { } editor) EditingCommands.Delete.Execute(null, editor);

@@ -365,7 +365,7 @@ public partial class MainWindow
             activeMode);
     }
 
-    private bool WriteActivePrintProfile(PrintProfile profile, bool recordDocumentChange = true)
+    private bool WriteActivePrintProfile(PrintProfile profile, bool load = true)
     {
         // Normalises the profile before it is stored anywhere, using the same limits as
         // PrintProfileFromSaved.
@@ -397,9 +397,9 @@ public partial class MainWindow
             settings.PrintOffsetYmm = profile.OffsetYmm;
             settings.PrintCopies = profile.Copies;
             settings.PrintMediaMode = profile.MediaMode;
-            // With recordDocumentChange, the change becomes an undo history entry; otherwise the
+            // With load set, the change becomes an undo history entry; otherwise the
             // document is only marked modified and the title and save state are refreshed.
-            if (recordDocumentChange)
+            if (load)
                 RecordHistory();
             else
             {

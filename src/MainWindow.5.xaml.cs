@@ -106,15 +106,15 @@ public partial class MainWindow : Window
     /// A saved print setup: the printer name, the print ticket and raw device mode stored as Base64
     /// text, a sheet offset in millimetres, the copy count and the media mode.
     /// </summary>
-    private readonly record struct PrintProfile(string PrinterFullName, string PrintTicketBase64, string RawDevModeBase64, double OffsetXmm, double OffsetYmm, int Copies, PrintMediaMode MediaMode)
+    private record struct PrintProfile(string PrinterFullName, string PrintTicketBase64, string RawDevModeBase64, double OffsetXmm, double OffsetYmm, int Copies, PrintMediaMode MediaMode)
     {
         public string PrinterFullName { get; init; } = PrinterFullName;
         public string PrintTicketBase64 { get; init; } = PrintTicketBase64;
         public string RawDevModeBase64 { get; init; } = RawDevModeBase64;
         public double OffsetXmm { get; init; } = OffsetXmm;
         public double OffsetYmm { get; init; } = OffsetYmm;
-        public int Copies { get; init; } = Copies;
-        public PrintMediaMode MediaMode { get; init; } = MediaMode;
+        public int Copies { get; set; } = Copies;
+        public PrintMediaMode MediaMode { get; set; } = MediaMode;
     }
 
     /// <summary>

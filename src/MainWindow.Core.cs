@@ -235,7 +235,8 @@ public partial class MainWindow
             UnitCombo.SelectedItem = UnitCombo.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (i.Tag?.ToString() == "in" ? "in" : "mm") == unit);
         }
         finally { _updatingUi = old; }
-        LoadPage(_currentPageIndex, false);
+        // A newly loaded document is fitted to the window; an undo step keeps the zoom.
+        LoadPage(_currentPageIndex, preserveZoom: !resetHistory);
         if (resetHistory) ResetHistoryToCurrentDocument();
         UpdateTitleAndSaveState();
     }
@@ -665,12 +666,19 @@ public partial class MainWindow
         }
         try
         {
-            if (string.Equals(path, _currentPath, StringComparison.OrdinalIgnoreCase) && DocumentFileFingerprint.Capture(path) != _currentFileFingerprint
-                && MessageBox.Show(this, new DocumentChangedOnDiskException().Message + "\n\nReplace the version on disk?", "Save", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
-                return false;
-            DocumentPersistence.SaveAtomic(path, _document);
+            // Saving over the open file expects it unchanged since it was opened or saved; Save As
+            // over another file was already confirmed in the file dialog.
+            var expected = string.Equals(path, _currentPath, StringComparison.OrdinalIgnoreCase) ? _currentFileFingerprint : DocumentFileFingerprint.Capture(path);
+            NativeDocumentSaveResult saved;
+            try { saved = NativeDocumentFile.Save(path, _document, expected, null); }
+            catch (DocumentChangedOnDiskException changed)
+            {
+                if (MessageBox.Show(this, changed.Message + "\n\nReplace the version on disk?", "Save", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                    return false;
+                saved = NativeDocumentFile.Save(path, _document, DocumentFileFingerprint.Capture(path), null);
+            }
             _currentPath = path;
-            _currentFileFingerprint = DocumentFileFingerprint.Capture(path);
+            _currentFileFingerprint = saved.Fingerprint;
             _modified = false;
             _settings.LastFolder = Path.GetDirectoryName(path);
             try { SettingsStore.Save(_settings); _recovery.Delete(); } catch (Exception ex) { ErrorLogger.Log("Save settings after project save", ex); }

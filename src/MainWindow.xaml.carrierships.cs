@@ -212,7 +212,7 @@ public partial class MainWindow
             // further startup work is done.
             if (_lifetimeCancellation.IsCancellationRequested) return;
 
-            PopulatePrinterList(refreshOnly: false);
+            PopulatePrinterList(force: false);
             // The combo text is read before the await so the font shown to the user can be put
             // back after ItemsSource is replaced.
             var currentFont = FontFamilyCombo.Text;
