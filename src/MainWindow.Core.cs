@@ -670,12 +670,12 @@ public partial class MainWindow
             // over another file was already confirmed in the file dialog.
             var expected = string.Equals(path, _currentPath, StringComparison.OrdinalIgnoreCase) ? _currentFileFingerprint : DocumentFileFingerprint.Capture(path);
             NativeDocumentSaveResult saved;
-            try { saved = NativeDocumentFile.Save(path, _document, expected, null); }
+            try { saved = NativeDocumentFile.Save(path, _document, expected, PreviousVersionsFolder); }
             catch (DocumentChangedOnDiskException changed)
             {
                 if (MessageBox.Show(this, changed.Message + "\n\nReplace the version on disk?", "Save", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                     return false;
-                saved = NativeDocumentFile.Save(path, _document, DocumentFileFingerprint.Capture(path), null);
+                saved = NativeDocumentFile.Save(path, _document, DocumentFileFingerprint.Capture(path), PreviousVersionsFolder);
             }
             _currentPath = path;
             _currentFileFingerprint = saved.Fingerprint;

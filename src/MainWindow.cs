@@ -243,7 +243,7 @@ public partial class MainWindow : Window
     {
         if (string.IsNullOrWhiteSpace(_currentPath))
         { MessageBox.Show(this,"Save this document once before using version history.","Version History",MessageBoxButton.OK,MessageBoxImage.Information); return; }
-        var entries=AdvancedDocumentService.VersionHistory(_currentPath,SettingsStore.AppFolder);
+        var entries=AdvancedDocumentService.VersionHistory(_currentPath,PreviousVersionsFolder);
         var window=CreateToolWindow("Version History",680,500);
         var root=new Grid{Margin=new Thickness(18)}; root.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto}); root.RowDefinitions.Add(new RowDefinition()); root.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
         root.Children.Add(new TextBlock{Text="Open an earlier retained version as an unsaved copy. Your current file is not overwritten.",TextWrapping=TextWrapping.Wrap,Foreground=Brushes.DimGray,Margin=new Thickness(0,0,0,12)});
