@@ -195,9 +195,15 @@ public sealed class RichTextDecorationSpanModel
 {
     public int Start { get; set; }
     public int Length { get; set; }
-    public bool NeedsPageCoordinates { get; set; }
+    /// <summary>Tracking of the range in points; null follows the item's LetterSpacingPt.</summary>
+    public double? LetterSpacingPt { get; set; }
     public SourceKerningModel? SourceKerning { get; set; }
-    public RichTextDecorationSpanModel Clone() => new() { Start = Start, Length = Length, NeedsPageCoordinates = NeedsPageCoordinates, SourceKerning = SourceKerning?.Clone() };
+    public bool HasStrikethrough { get; set; }
+    public bool Superscript { get; set; }
+    public bool Subscript { get; set; }
+    /// <summary>Own tracking or source kerning is placed by the custom layout in page coordinates.</summary>
+    public static bool NeedsPageCoordinates(RichTextDecorationSpanModel span) => span.LetterSpacingPt is { } points && Math.Abs(points) >= .0001 || span.SourceKerning is not null;
+    public RichTextDecorationSpanModel Clone() { var copy = (RichTextDecorationSpanModel)MemberwiseClone(); copy.SourceKerning = SourceKerning?.Clone(); return copy; }
 }
 
 public sealed class WordArtEffects

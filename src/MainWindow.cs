@@ -26,6 +26,9 @@ namespace CaldeVio;
 
 public partial class MainWindow : Window
 {
+    private void PublishingFindReplace_Click(object sender, RoutedEventArgs e) =>
+        new FindReplaceWindow(this, FindNextAndHighlight, ReplaceAllFromFindWindow).Show();
+
     /// <summary>
     /// Searches forward from a stored cursor: a page index, an index into that page's unlocked text
     /// objects, and a character offset. It selects the first match and moves the cursor just past
