@@ -173,6 +173,8 @@ public sealed class AppSettings
     public int PrintRenderDpi { get; set; } = 600;
     public PrintMediaMode PrintMediaMode { get; set; } = PrintMediaMode.AutomaticPaper;
     public Dictionary<string, SavedPrinterProfileSettings>? PrinterProfiles { get; set; }
+    /// <summary>Licence service address; empty uses LicenseConfiguration.Endpoint.</summary>
+    public string? LicenseEndpoint { get; set; }
 }
 
 /// <summary>One printer's remembered choices in the computer settings.</summary>

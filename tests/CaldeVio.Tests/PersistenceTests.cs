@@ -3,6 +3,7 @@ using Xunit;
 
 namespace CaldeVio.Tests;
 
+[Collection("Settings file")]
 public class PersistenceTests
 {
     private static string TempFile(string name) => Path.Combine(Directory.CreateTempSubdirectory("caldevio-doc-").FullName, name);
