@@ -6,6 +6,7 @@
  */
 using System.Diagnostics;
 using System.IO;
+using System.Printing;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
@@ -30,6 +31,34 @@ public partial class MainWindow
     private const long MaxAutosaveSnapshotEstimateBytes = 64L * 1024 * 1024;
     private const string PublisherConverterUrl = "https://support.microsoft.com/search?query=convert%20publisher%20file";
     private const string ObjectClipboardFormat = "CaldeVio.DesignObjects";
+
+    /// <summary>The printer choices a print uses: from the document, the computer settings or this session.</summary>
+    private record struct PrintProfile(string? PrinterFullName, string? PrintTicketBase64, string? RawDevModeBase64, double OffsetXmm, double OffsetYmm, int Copies, PrintMediaMode MediaMode);
+
+    /// <summary>Printers that write a file (PDF, XPS, OneNote, fax) instead of paper.</summary>
+    private static bool IsVirtualPrinterName(string? name) => IsPdfPrinterIdentity(name);
+
+    /// <summary>Batch Print: sends one document's composed pages to the profile's printer as one job.</summary>
+    private static class RawPrinterService
+    {
+        internal static DirectPrintService.JobResult Submit(PrintProfile profile, PageModel[] pages, string title, CancellationToken cancellation)
+        {
+            using var server = new LocalPrintServer();
+            PrintQueue? queue = null;
+            foreach (PrintQueue candidate in server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections }))
+            {
+                if (queue == null && (string.Equals(candidate.FullName, profile.PrinterFullName, StringComparison.OrdinalIgnoreCase) || string.Equals(candidate.Name, profile.PrinterFullName, StringComparison.OrdinalIgnoreCase)))
+                    queue = candidate;
+                else candidate.Dispose();
+            }
+            using PrintQueue selected = queue ?? throw new InvalidOperationException("Windows could not find the selected printer queue.");
+            PrintTicket ticket = DeserializePrintTicket(profile.PrintTicketBase64) ?? selected.UserPrintTicket ?? selected.DefaultPrintTicket
+                ?? throw new InvalidOperationException("The printer did not provide a usable settings ticket. Open Printer Properties first.");
+            var jobPages = pages.Select(page => new DirectPrintService.JobPage(page.WidthMm, page.HeightMm, page.Name, dpi => RenderPageBitmap(page, dpi, true), null)).ToArray();
+            return DirectPrintService.PrintDocument(selected, ticket, profile.RawDevModeBase64, jobPages, profile.OffsetXmm, profile.OffsetYmm,
+                profile.MediaMode, profile.Copies, 600, "JalveLor — " + title, cancellation, new Progress<DirectPrintService.JobProgress>());
+        }
+    }
 
     /// <summary>Licence services as the window reaches them.</summary>
     private static class Services
