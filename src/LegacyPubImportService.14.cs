@@ -50,7 +50,7 @@ public static partial class LegacyPubImportService
                 if (range == null)
                     throw new InvalidOperationException("Publisher returned no text range for this text object.");
 
-                DesignObjectModel obj = NewPublisherTextFromRange(shape, range, text, name, x, y, w, h, rotation, result);
+                DesignObjectModel obj = NewPublisherTextFromRange(range, text, name, x, y, w, h, rotation, result);
                 // Each margin is converted from points, with 1.5 as the fallback passed to
                 // ReadDouble, and negative values are clamped to zero.
                 obj.TextMarginLeftMm = Math.Max(0, PtToMm(ReadDouble(() => frame.MarginLeft, 1.5)));

@@ -106,8 +106,8 @@ public static partial class LegacyPubImportService
             PageModel model,
             LegacyPubImportResult result,
             string temp,
-            int pageNo,
-            string sourceLabel,
+            int pageNumber,
+            string sourceKind,
             ref int importedShapeCount)
         {
             // An unreadable Count falls back to 0, and a negative value is clamped to 0, so the
@@ -116,14 +116,14 @@ public static partial class LegacyPubImportService
             // The limit applies to the total across every collection on the page, using the shared
             // counter, not to this collection alone.
             if (importedShapeCount + shapeCount > 50000)
-                throw new InvalidDataException($"Page {pageNo} contains more than {50000:N0} page/master objects and exceeds JalveLor's safe import limit.");
+                throw new InvalidDataException($"Page {pageNumber} contains more than {50000:N0} page/master objects and exceeds JalveLor's safe import limit.");
             // The collection is indexed from 1 to Count inclusive.
             for (int n = 1; n <= shapeCount; n++)
             {
                 dynamic nativeShape = shapes.Item(n);
                 if (nativeShape == null)
                 {
-                    result.Warnings.Add($"Page {pageNo}, {sourceLabel} object {n}: Publisher returned no shape object; it was skipped.");
+                    result.Warnings.Add($"Page {pageNumber}, {sourceKind} object {n}: Publisher returned no shape object; it was skipped.");
                     continue;
                 }
 
@@ -133,7 +133,7 @@ public static partial class LegacyPubImportService
                 importedShapeCount++;
                 try
                 {
-                    ImportPublisherShape(comShape, model, result, temp, pageNo, importedShapeCount, ref importedShapeCount, inheritedGroupId: null, groupDepth: 0);
+                    ImportPublisherShape(comShape, model, result, temp, pageNumber, importedShapeCount, ref importedShapeCount, inheritedGroupId: null, groupDepth: 0);
                 }
                 catch (InvalidDataException)
                 {
@@ -143,8 +143,8 @@ public static partial class LegacyPubImportService
                 }
                 catch (Exception ex)
                 {
-                    result.Warnings.Add($"Page {pageNo}, {sourceLabel} object {n}: {ex.Message}");
-                    TryFlattenPublisherShape(comShape, model, result, temp, pageNo, importedShapeCount, "object could not be converted natively");
+                    result.Warnings.Add($"Page {pageNumber}, {sourceKind} object {n}: {ex.Message}");
+                    TryFlattenPublisherShape(comShape, model, result, temp, pageNumber, importedShapeCount, "object could not be converted natively");
                 }
                 finally
                 {

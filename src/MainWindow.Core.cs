@@ -161,6 +161,8 @@ public partial class MainWindow
         if (StudioEntitlement.Activate(this)) StatusText.Text = "Licence activated. Editing is available.";
     }
 
+    private string GetPublisherInitialFolder() => GetInitialFolder();
+
     private static void OpenFolderInExplorer(string folder) => OpenWithShell(folder);
     private static void OpenStudioWebsite(string target) => OpenWithShell(target);
 

@@ -18,6 +18,8 @@ public static class RichTextTracking
         "Points", typeof(double), typeof(RichTextTracking),
         new FrameworkPropertyMetadata(double.NaN, FrameworkPropertyMetadataOptions.Inherits));
 
+    public static void SetPoints(DependencyObject element, double points) => element.SetValue(PointsProperty, points);
+
     /// <summary>The tracking in effect at an element, or null when it follows the frame.</summary>
     public static double? Read(DependencyObject? element) =>
         element?.GetValue(PointsProperty) is double points && double.IsFinite(points) ? points : null;

@@ -1310,7 +1310,7 @@ public static class StandalonePublisherImporter
                                 style.Superscript ? FontVariants.Superscript : FontVariants.Subscript);
                         }
                         // Letter spacing is clamped to -5..20 pt when it is applied to the run.
-                        if (letterSpacings[paragraphIndex][row] is { } pt) TrackingSpan.SetPoints(runs[runIndex], Math.Clamp(pt, -5, 20));
+                        if (letterSpacings[paragraphIndex][row] is { } pt) RichTextTracking.SetPoints(runs[runIndex], Math.Clamp(pt, -5, 20));
                         // Kerning is applied over exactly this run's content range.
                         if (kerningRuns[paragraphIndex][row] is { } kerning) SourceKerningStorage.Apply(new(runs[runIndex].ContentStart, runs[runIndex].ContentEnd), kerning);
                     }
