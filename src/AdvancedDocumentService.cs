@@ -23,50 +23,8 @@ using SharpVectors.Renderers.Wpf;
 
 namespace CaldeVio;
 
-internal static class AdvancedDocumentService
+internal static partial class AdvancedDocumentService
 {
-    /// <summary>
-    /// Seeds four built-in styles only when the document has none, so repeated calls never add
-    /// duplicates, and an existing list with even one custom style is left as it is.
-    /// </summary>
-    public static void EnsureDefaultStyles(JalveLorDocument document)
-    {
-        // A null list is replaced with an empty one before the count check, so the defaults can
-        // then be added to it.
-        document.TextStyles ??= [];
-        if (document.TextStyles.Count > 0) return;
-        document.TextStyles.AddRange(
-        [
-            new DocumentTextStyle { Name = "Heading 1", FontSizePt = 24, Bold = true, ParagraphAfterPt = 8 },
-            new DocumentTextStyle { Name = "Heading 2", FontSizePt = 16, Bold = true, ParagraphBeforePt = 6, ParagraphAfterPt = 4 },
-            new DocumentTextStyle { Name = "Body", FontSizePt = 11, LineSpacingMultiple = 1.0 },
-            new DocumentTextStyle { Name = "Caption", FontSizePt = 9, Italic = true, TextColor = "#FF60656D" }
-        ]);
-    }
-
-    /// <summary>
-    /// Copies every formatting field of the style onto a text item and records the style Id on it;
-    /// any other item type throws before anything changes.
-    /// </summary>
-    public static void ApplyStyle(DesignObjectModel item, DocumentTextStyle style)
-    {
-        if (item.Type != DesignObjectType.Text) throw new InvalidOperationException("Text styles can only be applied to text boxes.");
-        item.TextStyleId = style.Id;
-        item.FontFamily = style.FontFamily; item.FontSizePt = style.FontSizePt; item.Bold = style.Bold;
-        item.Italic = style.Italic; item.Underline = style.Underline; item.TextColor = style.TextColor;
-        item.TextAlignment = style.TextAlignment; item.LetterSpacingPt = style.LetterSpacingPt;
-        item.TextLineSpacingMultiple = style.LineSpacingMultiple; item.TextParagraphBeforePt = style.ParagraphBeforePt; item.TextParagraphAfterPt = style.ParagraphAfterPt;
-        // Rich-text data is cleared so the item is left with only its plain Text. ReplaceInItem
-        // and ResolvePublishingFields treat any item that still has RTF as rich text, so keeping
-        // it would leave the old run formatting in use.
-        item.RichTextRtfBase64 = null;
-        item.RichTextDecorations = null;
-        item.RichTextParagraphMetrics = null;
-        item.RichTextPagePaddingMm = null;
-        item.RichTextCompleteLineFit = null;
-        item.TextLayoutOrigin = null;
-    }
-
     /// <summary>
     /// Builds a display copy of one page with the master's items placed ahead of the page's own
     /// items in the list, then fills page-number tokens in. pageIndex is zero-based: index 0 in a
@@ -128,25 +86,6 @@ internal static class AdvancedDocumentService
         Guides = source.Guides.Select(g => new GuideModel { Orientation = g.Orientation, PositionMm = g.PositionMm, IsFold = g.IsFold }).ToList(),
         Items = source.Items.Select(i => i.Clone()).ToList()
     };
-
-    /// <summary>
-    /// Builds a master from selected items. Tables are skipped, and each copy gets a new Id, no
-    /// group and no lock. A blank name becomes "Master", and "  Ads " becomes "Ads".
-    /// </summary>
-    public static MasterPageModel CreateMaster(string name, IEnumerable<DesignObjectModel> items)
-    {
-        var master = new MasterPageModel { Name = string.IsNullOrWhiteSpace(name) ? "Master" : name.Trim() };
-        foreach (var source in items)
-        {
-            if (source.Type == DesignObjectType.Table) continue;
-            var clone = source.Clone();
-            clone.Id = Guid.NewGuid().ToString("N");
-            clone.GroupId = null;
-            clone.Locked = false;
-            master.Items.Add(clone);
-        }
-        return master;
-    }
 
     /// <summary>
     /// Places one centred page-number box on each master that is used by at least one page, and

@@ -46,7 +46,12 @@ public sealed class PageModel
     public Dictionary<string, TextLayoutOriginModel>? MasterTextLayoutOrigins { get; set; }
     public List<GuideModel> Guides { get; set; } = [];
     public List<DesignObjectModel> Items { get; set; } = [];
+    /// <summary>The master applied to this page, read from MasterPageId; null when none is.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public MasterPageLink? MasterPage => string.IsNullOrWhiteSpace(MasterPageId) ? null : new MasterPageLink(MasterPageId);
 }
+
+public sealed record MasterPageLink(string MasterId);
 
 public sealed class MasterPageModel
 {
@@ -210,7 +215,10 @@ public sealed class WordArtEffects
 {
     public string? OutlineColor { get; set; }
     public double OutlineWidthPt { get; set; }
-    public bool HasPaint => OutlineWidthPt > 0 && !string.IsNullOrWhiteSpace(OutlineColor);
+    public string? ShadowColor { get; set; }
+    public bool HasOutline => OutlineWidthPt > 0 && !string.IsNullOrWhiteSpace(OutlineColor);
+    public bool HasShadow => !string.IsNullOrWhiteSpace(ShadowColor);
+    public bool HasPaint => HasOutline || HasShadow;
     public WordArtEffects Clone() => (WordArtEffects)MemberwiseClone();
     /// <summary>Drops effects that paint nothing, so plain text stays plain.</summary>
     public static void Normalize(DesignObjectModel model) { if (model.WordArtEffects is { HasPaint: false }) model.WordArtEffects = null; }

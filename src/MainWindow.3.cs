@@ -250,11 +250,11 @@ public partial class MainWindow : Window
         foreach (var text in DesignCanvas.Children.OfType<DesignerItem>()
             .Where(v => v.Model.Type == DesignObjectType.Text))
         {
-            // Only the view registered in _itemViews for its id is passed as the owner.
-            // abortActiveEdit is false, so an in-progress text edit is not ended by the reflow.
+            // Only the view registered in _itemViews for its id is passed as the owner, and only
+            // it captures its layout origin for this edit; an in-progress text edit is kept.
             bool liveOwner = _itemViews.TryGetValue(text.Model.Id, out var view)
                 && ReferenceEquals(view, text);
-            text.RefreshTextWrapLayout(liveOwner, abortActiveEdit: false);
+            text.RefreshTextWrapLayout(captureOriginForAuthorizedEdit: liveOwner);
         }
 
         // Every thumbnail is invalidated, not just the current one.

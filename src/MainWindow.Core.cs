@@ -32,9 +32,6 @@ public partial class MainWindow
     private const string PublisherConverterUrl = "https://support.microsoft.com/search?query=convert%20publisher%20file";
     private const string ObjectClipboardFormat = "CaldeVio.DesignObjects";
 
-    /// <summary>The printer choices a print uses: from the document, the computer settings or this session.</summary>
-    private record struct PrintProfile(string? PrinterFullName, string? PrintTicketBase64, string? RawDevModeBase64, double OffsetXmm, double OffsetYmm, int Copies, PrintMediaMode MediaMode);
-
     /// <summary>Printers that write a file (PDF, XPS, OneNote, fax) instead of paper.</summary>
     private static bool IsVirtualPrinterName(string? name) => IsPdfPrinterIdentity(name);
 

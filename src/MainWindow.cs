@@ -214,7 +214,7 @@ public partial class MainWindow : Window
         var buttons=new WrapPanel{Margin=new Thickness(0,12,0,0)}; Grid.SetRow(buttons,2); root.Children.Add(buttons);
         void Refresh(){list.ItemsSource=AdvancedDocumentService.TextStyles(_document);}
         Button Add(string text,Action action){var b=ToolButton(text);b.Click+=(_,_)=>{if(!RequireEditing())return;try{action();Refresh();StatusText.Text="Document styles updated.";}catch(Exception ex){MessageBox.Show(window,ex.Message,"Document Styles",MessageBoxButton.OK,MessageBoxImage.Warning);}};buttons.Children.Add(b);return b;}
-        TextStyleModel SelectedStyle()=>list.SelectedItem as TextStyleModel??throw new InvalidOperationException("Select a style first.");
+        DocumentTextStyle SelectedStyle()=>list.SelectedItem as DocumentTextStyle??throw new InvalidOperationException("Select a style first.");
         // ReplaceModel runs after the style is applied, so the page shows the changed object.
         Add("Apply to selected text",()=>{var item=_selected.FirstOrDefault(v=>!v.Model.Locked)?.Model??throw new InvalidOperationException("Select an editable object first.");var style=SelectedStyle();AdvancedDocumentService.ApplyStyle(item,style);ReplaceModel(item);RecordHistory();});
         Add("Create from selected text",()=>{var item=_selected.FirstOrDefault(v=>!v.Model.Locked)?.Model??throw new InvalidOperationException("Select an editable object first.");var name=Prompt("New style","Style name","Custom Style");if(name==null)return;var style=AdvancedDocumentService.CreateStyleFromItem(_document,item,name,_document.TextStyles.Count+1);Refresh();RecordHistory();});

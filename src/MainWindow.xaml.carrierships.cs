@@ -390,7 +390,7 @@ public partial class MainWindow
         {
             _fontFamilySelectionPending = true;
             if (_selected.Count == 1)
-                _selected.First().RestorePreparedInlineTextSelection(markModified: false);
+                _selected.First().RestorePreparedInlineTextSelection(focusEditor: false);
             return;
         }
 
@@ -435,7 +435,7 @@ public partial class MainWindow
         // will be replaced if the user chooses another font.
         Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() =>
         {
-            item.RestorePreparedInlineTextSelection(markModified: false);
+            item.RestorePreparedInlineTextSelection(focusEditor: false);
         }));
     }
 
@@ -800,7 +800,7 @@ public partial class MainWindow
         menu.Opened += (_, _) =>
         {
             if (activeText is not null)
-                activeText.RestorePreparedInlineTextSelection(markModified: false);
+                activeText.RestorePreparedInlineTextSelection(focusEditor: false);
         };
 
         // Each entry's Tag holds the mode key that TextCase_Click reads. Every entry shares that
