@@ -335,6 +335,7 @@ public partial class MainWindow
         };
         item.LiveEditChanged += _ => QueueLiveThumbnailRefresh();
         item.ModelChanged += _ => { InvalidateCurrentThumbnail(); UpdateInspector(); };
+        item.OperationStarted += _ => MarkUserActivity();
         item.OperationCompleted += _ =>
         {
             foreach (var selected in _selected) selected.SyncModelFromVisual();

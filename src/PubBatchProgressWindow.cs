@@ -15,7 +15,7 @@ using System.Windows.Media;
 
 namespace CaldeVio;
 
-public sealed class PubBatchProgressWindow : Window
+public sealed partial class PublisherBatchWindow : Window
 {
     private readonly TextBlock _heading;
     private readonly TextBlock _status;
@@ -42,7 +42,7 @@ public sealed class PubBatchProgressWindow : Window
     public event Action<string>? OpenFileRequested;
     public event Action<string>? OpenFolderRequested;
 
-    public PubBatchProgressWindow(int total, string outputFolder)
+    public PublisherBatchWindow(int total, string outputFolder)
     {
         Title = "Convert Publisher Files";
         Width = 620;
