@@ -494,7 +494,7 @@ public sealed partial class DesignerItem : ContentControl
         if (!_editingText && e.Key is Key.Enter or Key.F2)
         {
             // Enter or F2 opens the editor without selecting or clearing the existing text.
-            BeginTextEdit(select: false, clearImmediately: false);
+            BeginTextEdit(selectAll: false);
             e.Handled = true;
             return;
         }

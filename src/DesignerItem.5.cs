@@ -138,7 +138,7 @@ public sealed partial class DesignerItem : ContentControl
     {
         if (!CanEdit) return;
         if (Model.Type == DesignObjectType.Table) { _tableView?.BeginEditing(); return; }
-        if (Model.Type != DesignObjectType.TextFrame || Model.Locked || _editingText) return;
+        if (Model.Type != DesignObjectType.Text || Model.Locked || _editingText) return;
         if (TextEditor is not TextBoxBase textEditor)
         {
             RichTextEditRequested?.Invoke(this);
@@ -186,7 +186,7 @@ public sealed partial class DesignerItem : ContentControl
     /// </summary>
     public bool SelectTextRange(int start, int length)
     {
-        if (Model.Type != DesignObjectType.TextFrame || Model.Locked || TextEditor is null || length <= 0) return false;
+        if (Model.Type != DesignObjectType.Text || Model.Locked || TextEditor is null || length <= 0) return false;
         BeginTextEdit(selectAll: false, fitToContent: false);
         int boundedStart = Math.Max(0, start);
         int boundedLength = Math.Max(0, length);
@@ -570,7 +570,7 @@ public sealed partial class DesignerItem : ContentControl
     public bool FitTextToContent()
     {
         if (!CanEdit) return false;
-        if (Model.Type != DesignObjectType.TextFrame || (Model.Locked && Model.TextFrameMode != TextFrameMode.FixedFrame) || TextEditor is null || _sizingText) return false;
+        if (Model.Type != DesignObjectType.Text || (Model.Locked && Model.TextFrameMode != TextFrameMode.FixedFrame) || TextEditor is null || _sizingText) return false;
         // The pending flag is cleared first so an already-queued layout callback skips duplicate
         // work. _sizingText makes TextContentChanged ignore edits caused by sizing and blocks
         // re-entry.
@@ -621,7 +621,7 @@ public sealed partial class DesignerItem : ContentControl
 
     public double MeasureRequiredTextHeight()
     {
-        if (Model.Type != DesignObjectType.TextFrame) return 0;
+        if (Model.Type != DesignObjectType.Text) return 0;
         return MeasureTextHeight(Width);
     }
 

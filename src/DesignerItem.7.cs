@@ -405,7 +405,7 @@ public sealed partial class DesignerItem : ContentControl
                 _pendingCaretTracking = points;
                 _pendingCaretTrackingOffset = formatting.Start;
                 _preserveTextSelectionAcrossFocus = true;
-                QueueTextCaretRefresh(requestEditingFocus: false);
+                QueueTextCaretRefresh(false);
                 return true;
             }
 
@@ -428,7 +428,7 @@ public sealed partial class DesignerItem : ContentControl
             // or custom layout is requested.
             if (Math.Abs(points) >= 0.0001 || RequestsCustomTextLayout)
             {
-                CaptureTextLayoutOrigin(resetMeasureSize: false);
+                CaptureTextLayoutOrigin();
             }
 
             PrepareCaretInputLanguage(richTextBox);
@@ -461,7 +461,7 @@ public sealed partial class DesignerItem : ContentControl
             _preserveTextSelectionAcrossFocus = true;
             FitTextToContent();
             QueueLetterSpacingVisualRefresh();
-            QueueTextCaretRefresh(requestEditingFocus: false);
+            QueueTextCaretRefresh(false);
             return true;
         }
 
@@ -476,7 +476,7 @@ public sealed partial class DesignerItem : ContentControl
 
         if (Math.Abs(points) >= 0.0001 || RequestsCustomTextLayout)
         {
-            CaptureTextLayoutOrigin(resetMeasureSize: false);
+            CaptureTextLayoutOrigin();
         }
 
         if (_editingText && _pendingTextFormatting is null)
@@ -569,7 +569,7 @@ public sealed partial class DesignerItem : ContentControl
                 _richTextBox.Selection.Select(restoredStart, restoredEnd);
             }
             _preserveTextSelectionAcrossFocus = true;
-            QueueTextCaretRefresh(requestEditingFocus: false);
+            QueueTextCaretRefresh(false);
             QueueLetterSpacingVisualRefresh();
             return true;
         }

@@ -170,7 +170,7 @@ public sealed partial class DesignerItem : ContentControl
     /// live path the change applies to the caret. In the rebuilt path the document is saved
     /// unchanged, and the change is applied to the caret only after editing resumes.
     /// </summary>
-    private bool ApplyCharacterFormatting(Action<TextRange> change, bool convertPlainWithoutSelection)
+    private bool ApplyCharacterFormatting(Action<TextRange> change, bool convertPlainWithoutSelection = false)
     {
         if (!CanEdit || Model.Locked) return false;
         PendingTextFormatting pending = _pendingTextFormatting;

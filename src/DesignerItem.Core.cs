@@ -300,32 +300,6 @@ public sealed partial class DesignerItem : ContentControl
     }
 
     /// <summary>
-    /// Keyboard and new-box entry: select selects all, clearImmediately empties the text, newBox skips
-    /// the first fit. Ranked below the (selectAll, fitToContent) overload, so calls both fit keep going there.
-    /// </summary>
-    [System.Runtime.CompilerServices.OverloadResolutionPriority(-1)]
-    public void BeginTextEdit(bool select, bool clearImmediately = false, bool newBox = false)
-    {
-        BeginTextEdit(selectAll: select || clearImmediately, fitToContent: !newBox);
-        if (clearImmediately && _editingText && TextEditor is { } editor) EditingCommands.Delete.Execute(null, editor);
-    }
-
-    /// <summary>Formats the prepared selection only; without one nothing changes.</summary>
-    private bool ApplyCharacterFormatting(Action<TextRange> change) => ApplyCharacterFormatting(change, false);
-
-    private void QueueTextCaretRefresh(bool requestEditingFocus, bool resetBlink = false)
-    {
-        if (requestEditingFocus && _editingText) TextEditor?.Focus();
-        QueueTextCaretRefresh(resetBlink);
-    }
-
-    private bool CaptureTextLayoutOrigin(bool resetMeasureSize, bool includeLockedRichFrame = false)
-    {
-        if (resetMeasureSize) _trackedTextPresenter?.InvalidateMeasure();
-        return CaptureTextLayoutOrigin(includeLockedRichFrame);
-    }
-
-    /// <summary>
     /// Records a paste into the inline rich editor when the clipboard carries this program's
     /// tracking entry, so FinishTrackedPaste can restyle the inserted text.
     /// </summary>

@@ -164,6 +164,6 @@ public partial class MainWindow
     /// <summary>
     /// Maps the fill flag to a colour role, so both shape menus share the text menu's apply path.
     /// </summary>
-    private void ApplyShapeColour(bool fill, string colour) => ApplySelectedColour(fill ? DocumentColourRole.ShapeFill : DocumentColourRole.ShapeStroke, colour);
+    private void ApplyShapeColour(bool fill, string colour) => ApplySelectedColour(fill ? DocumentColourRole.Fill : DocumentColourRole.Outline, colour);
 
 }

@@ -415,7 +415,7 @@ public partial class MainWindow
         RecordHistory();
         // A new text box goes straight into typing mode.
         if (_itemViews.TryGetValue(model.Id, out var item))
-            item.BeginTextEdit(false, newBox: true);
+            item.BeginTextEdit(false, fitToContent: false);
         StatusText.Text = "Type in the box; it grows with the text. Drag its border to move; Esc selects the frame.";
     }
 

@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         }
         try
         {
-            if (role == DocumentColourRole.TextForeground)
+            if (role == DocumentColourRole.Text)
             {
                 var text = DocumentColourService.Parse(colour);
                 // Alpha below 255 is refused only when some chosen object is being edited, has
@@ -75,12 +75,12 @@ public partial class MainWindow : Window
             }
             // Inline formatting is prepared on the single editing object before
             // TryApplyTextForeground, so that call can work on the current text selection.
-            if (role == DocumentColourRole.TextForeground && chosen.Count == 1 && chosen[0].IsTextEditing)
+            if (role == DocumentColourRole.Text && chosen.Count == 1 && chosen[0].IsTextEditing)
                 chosen[0].PrepareInlineTextFormatting();
             // When the single object takes the colour, the model is read back from the visual and
             // the method returns early; when it returns false, the object-wide path below runs
             // instead.
-            if (role == DocumentColourRole.TextForeground && chosen.Count == 1 && chosen[0].TryApplyTextForeground(colour))
+            if (role == DocumentColourRole.Text && chosen.Count == 1 && chosen[0].TryApplyTextForeground(colour))
             {
                 chosen[0].SyncModelFromVisual();
                 InvalidateCurrentThumbnail(); UpdateInspector(); RecordHistory();

@@ -4,7 +4,7 @@
  */
 namespace CaldeVio;
 
-public enum DesignObjectType { Text, TextFrame, Image, Rectangle, RoundedRectangle, Ellipse, Line, Triangle, Diamond, Pentagon, Hexagon, Star, Heart, Plus, ArrowLeft, ArrowRight, SpeechBubble, Table, Group, Ole }
+public enum DesignObjectType { Text, Image, Rectangle, RoundedRectangle, Ellipse, Line, Triangle, Diamond, Pentagon, Hexagon, Star, Heart, Plus, ArrowLeft, ArrowRight, SpeechBubble, Table, Group, Ole }
 public enum GuideOrientation { Horizontal, Vertical }
 public enum ImageFitMode { Fit, Fill, Stretch }
 public enum TextFrameMode { AutoGrow, FixedFrame, FixedWithClip, FixedWithFontScale }
@@ -16,7 +16,7 @@ public enum AlignKind { Left, CenterHorizontal, Right, Top, CenterVertical, Bott
 public enum ResizeHandle { TopLeft, Top, TopRight, Right, BottomRight, Bottom, BottomLeft, Left }
 public enum CropHandle { TopLeft, Top, TopRight, Right, BottomRight, Bottom, BottomLeft, Left }
 public enum GroupResizeHandle { TopLeft, Top, TopRight, Right, BottomRight, Bottom, BottomLeft, Left }
-public enum DocumentColourRole { Fill, Outline, Text, TextForeground, ShapeFill, ShapeStroke, Placeholder }
+public enum DocumentColourRole { Fill, Outline, Text, Placeholder }
 public enum DocumentPresetKind { Blank, Newsletter, BusinessCard, Flyer, Poster, Invitation, Labels, HalfFold, ZFold, RollFold, TriFold, ClassicDl, FlatDl }
 public enum PreflightSeverity { Warning, Error }
 public enum PrintMediaMode { Automatic, AutomaticPaper, MatchDocumentSize, SelectedPrinterPaper }
