@@ -17,8 +17,9 @@ public enum ResizeHandle { TopLeft, Top, TopRight, Right, BottomRight, Bottom, B
 public enum CropHandle { TopLeft, Top, TopRight, Right, BottomRight, Bottom, BottomLeft, Left }
 public enum GroupResizeHandle { TopLeft, Top, TopRight, Right, BottomRight, Bottom, BottomLeft, Left }
 public enum DocumentColourRole { Fill, Outline, Text, Placeholder }
-public enum DocumentPresetKind { Blank, Newsletter, BusinessCard, Flyer, Poster, Invitation, Labels, HalfFold, ZFold, RollFold, TriFold, ClassicDl, FlatDl }
+public enum DocumentPresetKind { Blank, Newsletter, BusinessCard, Flyer, Poster, Invitation, Labels, HalfFold, ZFold, RollFold }
 public enum PreflightSeverity { Warning, Error }
-public enum PrintMediaMode { Automatic, AutomaticPaper, MatchDocumentSize, SelectedPrinterPaper }
+/// <summary>Automatic and AutomaticPaper name the same mode: keep the printer's paper when the page fits, else ask for the page's size.</summary>
+public enum PrintMediaMode { Automatic, AutomaticPaper = Automatic, MatchDocumentSize, SelectedPrinterPaper }
 public enum LegacyPubImportMode { ExactVisual, Editable }
 public enum TextLayoutOriginMode { None, Normal, TopLeft, NativeAligned, Shared, Unknown }
