@@ -19,7 +19,7 @@ namespace CaldeVio;
 
 public partial class MainWindow
 {
-    private PrintQueue? FindPrintQueue(string fullName)
+    private static PrintQueue? FindPrintQueue(string fullName)
     {
         // A blank name returns null without contacting the print server.
         if (string.IsNullOrWhiteSpace(fullName)) return null;

@@ -40,15 +40,7 @@ public partial class MainWindow
     {
         internal static DirectPrintService.JobResult Submit(PrintProfile profile, PageModel[] pages, string title, CancellationToken cancellation)
         {
-            using var server = new LocalPrintServer();
-            PrintQueue? queue = null;
-            foreach (PrintQueue candidate in server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections }))
-            {
-                if (queue == null && (string.Equals(candidate.FullName, profile.PrinterFullName, StringComparison.OrdinalIgnoreCase) || string.Equals(candidate.Name, profile.PrinterFullName, StringComparison.OrdinalIgnoreCase)))
-                    queue = candidate;
-                else candidate.Dispose();
-            }
-            using PrintQueue selected = queue ?? throw new InvalidOperationException("Windows could not find the selected printer queue.");
+            using PrintQueue selected = FindPrintQueue(profile.PrinterFullName ?? "") ?? throw new InvalidOperationException("Windows could not find the selected printer queue.");
             PrintTicket ticket = DeserializePrintTicket(profile.PrintTicketBase64) ?? selected.UserPrintTicket ?? selected.DefaultPrintTicket
                 ?? throw new InvalidOperationException("The printer did not provide a usable settings ticket. Open Printer Properties first.");
             var jobPages = pages.Select(page => new DirectPrintService.JobPage(page.WidthMm, page.HeightMm, page.Name, dpi => RenderPageBitmap(page, dpi, true), null)).ToArray();
