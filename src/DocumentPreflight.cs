@@ -57,7 +57,7 @@ public static class DocumentPreflight
     /// before the limit message ends the run.
     /// </summary>
     private const int IssueLimit = 1000, ObjectsPerYield = 12, CellsPerYield = 16, TextCharacterLimit = 250000, DocumentTextCharacterLimit = 4000000;
-    public static async Task<PreflightReport> CheckAsync(IReadOnlyList<PageModel> pages, CancellationToken cancellation = default, IProgress<string>? progress=null)
+    public static async Task<PreflightReport> CheckAsync(IReadOnlyList<PageModel> pages, CancellationToken cancellation = default, IProgress<string>? progress=null, IReadOnlyList<PageModel>? documentPages=null)
     {
         var report = new PreflightReport();
         HashSet<string>? installed = null;
@@ -73,9 +73,10 @@ public static class DocumentPreflight
             var page = pages[pi];
             cancellation.ThrowIfCancellationRequested();
             progress?.Report($"Checking page {pi+1} of {pages.Count}: {page.Name}…");
-            // Captures page and pi, so every issue is tagged with the page currently being
-            // checked.
-            void Issue(DesignObjectModel? m, string message, PreflightSeverity severity=PreflightSeverity.Warning) => report.Issues.Add(new PreflightIssue(severity, page.Id, pi + 1, m?.Id, m?.DisplayName ?? page.Name, message));
+            // Every issue is tagged with the page currently being checked, numbered by its place
+            // in documentPages when only some of the document's pages are checked.
+            int pageNumber = documentPages is null ? pi + 1 : documentPages.TakeWhile(p => p.Id != page.Id).Count() + 1;
+            void Issue(DesignObjectModel? m, string message, PreflightSeverity severity=PreflightSeverity.Warning) => report.Issues.Add(new PreflightIssue(severity, page.Id, pageNumber, m?.Id, m?.DisplayName ?? page.Name, message));
             // A page with unusable dimensions gets one error, and none of its objects are
             // examined; the continue also skips that page's trailing yield.
             if (!double.IsFinite(page.WidthMm) || !double.IsFinite(page.HeightMm) || page.WidthMm <= 0 || page.HeightMm <= 0)

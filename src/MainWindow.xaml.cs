@@ -529,7 +529,7 @@ public partial class MainWindow : Window
                 CancellationTokenSource.CreateLinkedTokenSource(
                     progress.Cancellation.Token, _lifetimeCancellation.Token);
             report = await DocumentPreflight.CheckAsync(
-                snapshots, cancel.Token, new Progress<string>(progress.Report));
+                snapshots, cancel.Token, new Progress<string>(progress.Report), _document.Pages);
         }
         catch (OperationCanceledException)
         {
