@@ -15,7 +15,7 @@ using IOPath = System.IO.Path;
 
 namespace CaldeVio;
 
-public enum LivePrinterState { Waiting, Printing, Incomplete, Pass, Error, Ready, Spooling, NoPrinter, FileOutput, StatusUnavailable }
+public enum LivePrinterState { StatusUnavailable, Waiting, Printing, Incomplete, Pass, Error, Ready, Spooling, NoPrinter, FileOutput }
 
 public sealed record LivePrinterStatus(
     LivePrinterState State,

@@ -607,6 +607,10 @@ public partial class MainWindow
     {
         if (_printInProgress)
             return;
+        // The print fields are filled once the Print section has been shown; until then they are
+        // filled from the active profile so that saving them keeps its values.
+        if (BackstageMediaModeCombo.SelectedIndex < 0)
+            SyncBackstagePrintFields();
         if (!SaveBackstagePrintSettings())
             return;
         PublishingBatchPrint_Click(sender, e);

@@ -276,7 +276,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Any live state other than the enum's default value counts as printable here.
+    /// Any live state other than the enum's default value, StatusUnavailable, counts as printable here.
     /// </summary>
     private static bool LivePrinterStateAllowsPrint(
         LivePrinterState state) => state != default(LivePrinterState);
