@@ -282,22 +282,7 @@ public sealed partial class DesignerItem : ContentControl
     }
 
     /// <summary>Changes the case of the prepared selection: lower, upper, title, toggle, or sentence for anything else.</summary>
-    public bool TryApplyTextCase(string mode) => TryTransformSelectedText(text => mode switch
-    {
-        "lower" => text.ToLower(),
-        "upper" => text.ToUpper(),
-        "title" => CultureInfo.CurrentCulture.TextInfo.ToTitleCase(text.ToLower()),
-        "toggle" => new string(text.Select(ch => char.IsLower(ch) ? char.ToUpper(ch) : char.ToLower(ch)).ToArray()),
-        _ => SentenceCase(text)
-    });
-
-    private static string SentenceCase(string text)
-    {
-        var lower = text.ToLower();
-        for (var i = 0; i < lower.Length; i++)
-            if (char.IsLetter(lower[i])) return lower[..i] + char.ToUpper(lower[i]) + lower[(i + 1)..];
-        return lower;
-    }
+    public bool TryApplyTextCase(string mode) => TryTransformSelectedText(text => MainWindow.ChangeTextCase(text, mode));
 
     /// <summary>
     /// Records a paste into the inline rich editor when the clipboard carries this program's

@@ -393,7 +393,7 @@ public partial class MainWindow
         window.ShowDialog();
         // Re-checks the local licence after the modal dialog closes, because the dialog may have
         // changed it, and updates the entitlement to match.
-        StudioEntitlement.SetEditorAllowed(Services.LicenseService.CheckLocalStartup().Allowed);
+        StudioEntitlement.SetEditorAllowed(LicenseService.CheckLocalStartup().Allowed);
     }
 
     private void About_Click(object sender, RoutedEventArgs e)

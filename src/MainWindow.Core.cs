@@ -49,15 +49,6 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>Licence services as the window reaches them.</summary>
-    private static class Services
-    {
-        internal static class LicenseService
-        {
-            internal static LicenseLocalStartupResult CheckLocalStartup() => CaldeVio.LicenseService.CheckLocalStartup();
-        }
-    }
-
     private AppSettings _settings = null!;
     private string? _currentPath;
     private DocumentFileFingerprint? _currentFileFingerprint;

@@ -839,14 +839,7 @@ public partial class MainWindow
         // SentenceCase. Title case lowercases first, because ToTitleCase leaves all-capital words
         // as they are, so "HELLO world" becomes "Hello World". Toggle turns "Abc" into "aBC".
         foreach (var item in _selected.Where(x => x.Model.Type == DesignObjectType.Text && !x.Model.Locked))
-            changed |= item.TryTransformWholeText(text => mode switch
-            {
-                "lower" => text.ToLower(),
-                "upper" => text.ToUpper(),
-                "title" => System.Globalization.CultureInfo.CurrentCulture.TextInfo.ToTitleCase(text.ToLower()),
-                "toggle" => new string(text.Select(ch => char.IsLower(ch) ? char.ToUpper(ch) : char.ToLower(ch)).ToArray()),
-                _ => SentenceCase(text)
-            });
+            changed |= item.TryTransformWholeText(text => ChangeTextCase(text, mode));
 
         if (changed)
         {
@@ -855,6 +848,16 @@ public partial class MainWindow
             UpdateInspector();
         }
     }
+
+    /// <summary>Changes the case of text: lower, upper, title, toggle, or sentence for anything else.</summary>
+    internal static string ChangeTextCase(string text, string mode) => mode switch
+    {
+        "lower" => text.ToLower(),
+        "upper" => text.ToUpper(),
+        "title" => System.Globalization.CultureInfo.CurrentCulture.TextInfo.ToTitleCase(text.ToLower()),
+        "toggle" => new string(text.Select(ch => char.IsLower(ch) ? char.ToUpper(ch) : char.ToLower(ch)).ToArray()),
+        _ => SentenceCase(text)
+    };
 
     /// <summary>
     /// Lowercases the whole text and capitalises only the first letter, skipping any leading digits

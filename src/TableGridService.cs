@@ -4,7 +4,7 @@
  */
 namespace CaldeVio;
 
-public enum TableBorderPreset { All, Outside, Inside, Horizontal, Vertical, None }
+public enum TableBorderPreset { All, Outside, Inside, None }
 
 /// <summary>A cell reached by a range; Editable is true when the whole cell lies in the range.</summary>
 public sealed record TableGridCell(TableCellModel Cell, bool Editable)

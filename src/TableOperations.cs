@@ -218,7 +218,7 @@ public static class TableOperations
             {
                 TableBorderPreset.All or TableBorderPreset.None => true,
                 TableBorderPreset.Outside => outside,
-                TableBorderPreset.Inside or TableBorderPreset.Horizontal => !outside,
+                TableBorderPreset.Inside => !outside,
                 _ => false,
             };
             if (!chosen) continue;
@@ -231,7 +231,7 @@ public static class TableOperations
             {
                 TableBorderPreset.All or TableBorderPreset.None => true,
                 TableBorderPreset.Outside => outside,
-                TableBorderPreset.Inside or TableBorderPreset.Vertical => !outside,
+                TableBorderPreset.Inside => !outside,
                 _ => false,
             };
             if (!chosen) continue;
