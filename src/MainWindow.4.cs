@@ -146,6 +146,22 @@ namespace CaldeVio;
             BeginGuideDrag(hit.Guide.Orientation, hit.Guide, false, pointer);
             return true;
         }
+        /// <summary>
+        /// A left press on the page view goes first to an existing guide, then to the topmost
+        /// thin stroke near the pointer at or above the item hit, and otherwise to the marquee.
+        /// Scrollbars and handles keep their own presses; BeginMarquee makes its own checks.
+        /// </summary>
+        private void WorkspaceGrid_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (e.OriginalSource is DependencyObject origin && IsVisualDescendantOf(origin, CanvasScroller)
+                && FindVisualAncestor<ScrollBar>(origin) is null && FindVisualAncestor<Thumb>(origin) is null)
+            {
+                if (TryBeginExistingGuideDrag(e)) { e.Handled = true; return; }
+                int floor = FindVisualAncestor<DesignerItem>(origin) is { } hit ? Panel.GetZIndex(hit) : int.MinValue;
+                if (_itemViews.Values.Where(v => Panel.GetZIndex(v) >= floor).OrderByDescending(Panel.GetZIndex).Any(v => v.TryHandleNearStrokePointer(e))) return;
+            }
+            BeginMarquee(e);
+        }
         private void WorkspaceGrid_PreviewMouseMove(object sender, MouseEventArgs e)
         {
             // An active marquee takes precedence over any guide drag.

@@ -285,6 +285,7 @@ public partial class MainWindow
                 var copy = item.CreateSnapshot();
                 if (page.MasterTextLayoutOrigins is { } origins && origins.TryGetValue(item.Id, out var origin) && origin is not null)
                     copy.TextLayoutOrigin = origin.Clone();
+                if (copy.Type == DesignObjectType.Text) AdvancedDocumentService.ResolvePublishingFields(copy, _currentPageIndex, _document.Pages.Count);
                 var view = new DesignerItem(copy, size) { PageItemsProvider = CurrentWrapItems, IsHitTestVisible = false };
                 view.SetSelected(false); view.SetSuppressHandles(true);
                 DesignCanvas.Children.Add(view);

@@ -378,9 +378,8 @@ public partial class MainWindow
                 MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        // The cache entry is removed before the page is removed, while CurrentPage still refers to
-        // the deleted page.
-        _thumbnailCache.Remove(CurrentPage.Id);
+        // Later pages move up, so every thumbnail's page number and count are redrawn.
+        InvalidateAllThumbnails();
         _document.Pages.RemoveAt(_currentPageIndex);
         // Clamping matters only when the last page was deleted. Removing index 4 of 5 moves to
         // index 3, while removing a middle page keeps the index, which now shows the page that
