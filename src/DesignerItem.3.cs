@@ -521,7 +521,7 @@ public sealed partial class DesignerItem : ContentControl
         return double.IsNaN(value) ? 0 : value;
     }
 
-    private static TextDecorationCollection BuildTextDecorations(DesignObjectModel model)
+    internal static TextDecorationCollection BuildTextDecorations(DesignObjectModel model)
     {
         // Copies the entries of the shared underline and strikethrough collections into one new
         // collection. The result is empty when neither flag is set.
@@ -560,7 +560,7 @@ public sealed partial class DesignerItem : ContentControl
         };
     }
 
-    private static TextAlignment ParseTextAlignment(string value)
+    internal static TextAlignment ParseTextAlignment(string value)
     {
         // Matching ignores case; null or an unrecognised value gives Center.
         return value?.ToLowerInvariant() switch

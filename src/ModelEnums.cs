@@ -8,7 +8,7 @@ public enum DesignObjectType { Text, Image, Rectangle, RoundedRectangle, Ellipse
 public enum GuideOrientation { Horizontal, Vertical }
 public enum ImageFitMode { Fit, Fill, Stretch }
 public enum TextFrameMode { AutoGrow, FixedFrame, FixedWithClip, FixedWithFontScale }
-public enum TextWrapMode { None, TopAndBottom }
+public enum TextWrapMode { None, TopAndBottom, Square }
 public enum TextWrapSide { Both, Left, Right, Largest }
 public enum VectorStrokeLineCap { Flat, Round, Square, Triangle }
 public enum VectorStrokeLineJoin { Miter, Bevel, Round }
