@@ -11,10 +11,10 @@ using System;using System.Buffers.Binary;using System.Collections;using System.C
 public static class DocumentPresetFactory {
  /// <summary>
  /// Landscape is true only when the preset is wider than tall, so the folds and the 85 × 55 card
- /// start in landscape. Newsletters start with two pages. Margins default to 5 mm for cards, 8 mm
- /// for folds and 15 mm otherwise.
+ /// start in landscape. Newsletters start with two pages. A preset's own margin is taken when given;
+ /// otherwise margins default to 5 mm for cards, 8 mm for folds and 15 mm otherwise.
  /// </summary>
- public static DocumentPresetOptions Defaults(DocumentPresetDefinition p)=>new(){WidthMm=p.WidthMm,HeightMm=p.HeightMm,Landscape=p.WidthMm>p.HeightMm,PageCount=p.Kind==DocumentPresetKind.Newsletter?2:1,MarginMm=p.Kind==DocumentPresetKind.BusinessCard?5:p.IsFold?8:15};
+ public static DocumentPresetOptions Defaults(DocumentPresetDefinition p)=>new(){WidthMm=p.WidthMm,HeightMm=p.HeightMm,Landscape=p.WidthMm>p.HeightMm,PageCount=p.Kind==DocumentPresetKind.Newsletter?2:1,MarginMm=p.MarginMm??(p.Kind==DocumentPresetKind.BusinessCard?5:p.IsFold?8:15)};
  /// <summary>
  /// The options are reordered by Landscape, so a 210 × 297 entry with Landscape set becomes 297 ×
  /// 210. Folds then always use a 297 × 210 sheet, and newsletters always use 210 × 297, whatever

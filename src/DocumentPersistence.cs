@@ -105,8 +105,8 @@ public static class NativeDocumentFile
         {
             var folder = BackupFolderFor(path, backupRoot);
             Directory.CreateDirectory(folder);
-            backup = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(path)}-{DateTime.Now:yyyyMMdd-HHmmss}.jalvelor");
-            File.Copy(path, backup, true);
+            backup = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(path)}-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.jalvelor");
+            File.Copy(path, backup, false);
         }
         DocumentPersistence.SaveAtomic(path, document);
         return new NativeDocumentSaveResult(DocumentFileFingerprint.Capture(path)!, backup);
@@ -273,7 +273,7 @@ public sealed class DocumentRecoverySession(string folder) : IDisposable
         if (_disposed) return;
         Directory.CreateDirectory(folder);
         var temporary = _ownPath + ".tmp";
-        await File.WriteAllBytesAsync(temporary, snapshot);
+        await File.WriteAllBytesAsync(temporary, snapshot).ConfigureAwait(false);
         File.Move(temporary, _ownPath, true);
     }
 

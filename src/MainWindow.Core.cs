@@ -617,8 +617,8 @@ public partial class MainWindow
     private void SaveAs_Click(object sender, RoutedEventArgs e) => SaveDocument(true);
 
     /// <summary>
-    /// Opens a project in this window. A .jalvelor keeps its path; a publication or other document
-    /// opens as an unsaved copy.
+    /// Opens a publication or other document in this window as an unsaved copy; the constructor
+    /// opens .jalvelor projects itself.
     /// </summary>
     private async Task OpenDocumentFromPathAsync(string path, bool confirmSave)
     {
@@ -633,12 +633,6 @@ public partial class MainWindow
                 if (_lifetimeCancellation.IsCancellationRequested) return;
                 InstallOpenedDocument(result.Document, null!, null!, StudioEntitlement.IsEditor);
                 StatusText.Text = $"Imported {name}" + (result.Warnings.Count > 0 ? $" with {result.Warnings.Count} warning(s)." : ".");
-            }
-            else if (Path.GetExtension(path).Equals(".jalvelor", StringComparison.OrdinalIgnoreCase))
-            {
-                var document = NativeDocumentFile.Open(path, out var fingerprint);
-                InstallOpenedDocument(document, path, fingerprint, false);
-                StatusText.Text = "Opened " + name;
             }
             else
             {

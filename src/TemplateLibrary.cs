@@ -21,7 +21,7 @@ public sealed class JalveLorTemplate
     public JalveLorDocument Document { get; set; } = new();
 }
 
-public sealed class TemplateEntry
+public sealed class TemplateEntry : System.ComponentModel.INotifyPropertyChanged
 {
     public JalveLorTemplate Template { get; init; } = new();
     public string FilePath { get; init; } = "";
@@ -32,7 +32,9 @@ public sealed class TemplateEntry
     public string Category => Template.Category;
     public string Description => Template.Description;
     /// <summary>Set by the gallery once rendered; an image source, kept as object so the library stays WPF-free.</summary>
-    public object? Thumbnail { get; set; }
+    public object? Thumbnail { get => _thumbnail; set { _thumbnail = value; PropertyChanged?.Invoke(this, new(nameof(Thumbnail))); } }
+    private object? _thumbnail;
+    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
 }
 
 public sealed record TemplateListing(IReadOnlyList<TemplateEntry> Entries, IReadOnlyList<string> Warnings);
@@ -50,9 +52,7 @@ public sealed class TemplateLibraryService
         _userFolder = userFolder ?? Path.Combine(SettingsStore.AppFolder, "Templates");
     }
 
-    public static JalveLorDocument CreateIndependentDocument(JalveLorDocument source) =>
-        JsonSerializer.Deserialize<JalveLorDocument>(JsonSerializer.SerializeToUtf8Bytes(source, JsonOptions.Default), JsonOptions.Default)
-        ?? throw new InvalidDataException("The template document could not be copied.");
+    public static JalveLorDocument CreateIndependentDocument(JalveLorDocument source) => JsonOptions.Copy(source);
 
     public Task<TemplateListing> ListAsync(bool userOnly, CancellationToken token) => Task.Run(() =>
     {

@@ -59,6 +59,16 @@ public class PersistenceTests
         Assert.Throws<DocumentChangedOnDiskException>(() => NativeDocumentFile.Save(path, JalveLorDocument.Create(210, 297), second.Fingerprint, backups));
     }
 
+    [Fact]
+    public void SavesInARowEachKeepTheirOwnBackup()
+    {
+        var path = TempFile("quick.jalvelor");
+        var backups = Path.GetDirectoryName(path)! + "/backups";
+        var saved = NativeDocumentFile.Save(path, JalveLorDocument.Create(210, 297), null, backups);
+        for (int i = 0; i < 3; i++) saved = NativeDocumentFile.Save(path, JalveLorDocument.Create(210, 297), saved.Fingerprint, backups);
+        Assert.Equal(3, AdvancedDocumentServiceVersionFolder(path, backups).Length);
+    }
+
     private static string[] AdvancedDocumentServiceVersionFolder(string path, string backups) =>
         Directory.GetFiles(NativeDocumentFile.BackupFolderFor(path, backups), "*.jalvelor");
 

@@ -21,6 +21,13 @@ public class TemplateTests : IDisposable
     }
 
     [Fact]
+    public void BlankPresetDefaultsHaveNoMargin()
+    {
+        var blank = new DocumentPresetDefinition("blank-custom", "Blank document", "Blank documents", DocumentPresetKind.Blank, 210, 297, marginMm: 0);
+        Assert.Equal(0, DocumentPresetFactory.Defaults(blank).MarginMm);
+    }
+
+    [Fact]
     public void RollFoldGetsPanelGuidesOnBothSides()
     {
         var preset = DocumentPresetFactory.Definitions.Single(p => p.Kind == DocumentPresetKind.RollFold);
