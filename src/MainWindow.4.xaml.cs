@@ -589,6 +589,11 @@ public partial class MainWindow
         SyncBackstagePrintFields();
     }
 
+    private void BackstageHomeTab_Click(object sender, RoutedEventArgs e)
+    {
+        ShowBackstageSection("home");
+    }
+
     private void BackstagePrintTab_Click(object sender, RoutedEventArgs e)
     {
         ShowBackstageSection("print");

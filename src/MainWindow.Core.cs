@@ -633,6 +633,7 @@ public partial class MainWindow
                 if (_lifetimeCancellation.IsCancellationRequested) return;
                 InstallOpenedDocument(result.Document, null!, null!, StudioEntitlement.IsEditor);
                 StatusText.Text = $"Imported {name}" + (result.Warnings.Count > 0 ? $" with {result.Warnings.Count} warning(s)." : ".");
+                if (result.Warnings.Count > 0) MessageBox.Show(this, "Imported " + name + " with these warnings:\n\n" + string.Join(Environment.NewLine + Environment.NewLine, result.Warnings.Take(5)), "Publisher import", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             else if (Path.GetExtension(path).Equals(".jalvelor", StringComparison.OrdinalIgnoreCase))
             {

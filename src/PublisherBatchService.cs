@@ -36,7 +36,7 @@ public static class PublisherBatchService
                     if (!pdf) throw new InvalidOperationException("Saving converted JalveLor documents needs an active licence; choose PDF output in Free viewer.");
                     document = false;
                 }
-                LegacyPubImportResult imported = await Task.Run(() => LegacyPubImportService.Import(source, request.Mode, cancellation), cancellation);
+                LegacyPubImportResult imported = await Task.Run(() => LegacyPubImportService.Import(source, request.Mode));
                 var outputs = new List<string>();
                 if (document)
                 {

@@ -200,6 +200,6 @@ namespace SharpVectors.Converters
             text is not null && Numbers(text) is { Length: > 0 } n ? n[0] : fallback;
 
         private static double Length(string? text, double fallback) =>
-            text is null || text.EndsWith('%') ? fallback : Number(text, fallback);
+            text is null || text.EndsWith('%') ? fallback : Number(text, fallback) * text.Trim()[Math.Max(0, text.Trim().Length - 2)..] switch { "mm" => 96 / 25.4, "cm" => 96 / 2.54, "in" => 96.0, "pt" => 96 / 72.0, _ => 1.0 };
     }
 }
