@@ -204,6 +204,7 @@ public partial class App
                 return null;
         }
 
+        MainWindow? addedWindow = null;
         try
         {
             var window = new MainWindow(openingPath, allowRecovery)
@@ -211,6 +212,7 @@ public partial class App
                 ShowInTaskbar = true,
             };
             _documentWindows.Add(window);
+            addedWindow = window;
             // Each lambda captures its own window, so close and activation update exactly that
             // entry.
             window.Activated += (_, _) => _lastActiveWindow = window;
@@ -250,6 +252,12 @@ public partial class App
         catch (Exception ex)
         {
             ErrorLogger.Log("Open document window", ex);
+            if (addedWindow != null)
+            {
+                _documentWindows.Remove(addedWindow);
+                if (ReferenceEquals(_lastActiveWindow, addedWindow))
+                    _lastActiveWindow = _documentWindows.LastOrDefault();
+            }
             // Rethrown so the startup catch can report it and exit with code 2.
             if (_documentWindows.Count == 0) throw;
             MessageBox.Show(
