@@ -146,9 +146,11 @@ internal sealed class LicenseManagerWindow : Window
             return;
         }
 
+        _status.Text = "Status: Not activated";
+        _status.Foreground = new SolidColorBrush(Color.FromRgb(170, 55, 45));
         MessageBox.Show(result.Message, "JalveLor Studio", MessageBoxButton.OK, MessageBoxImage.Information);
         // On success the button stays disabled and the editor is marked as not allowed;
-        // result.Message is the only text the user sees.
+        // the status line shows the computer as not activated.
         StudioEntitlement.SetEditorAllowed(false);
     }
 
