@@ -237,7 +237,12 @@ public sealed class ColourPickerDialog : Window
         {
             // Invalid input leaves chosen at the last valid colour, so Apply's enabled state shows
             // whether New is current.
-            if (!apply.IsEnabled) { paletteMessage.Text = "Choose a valid colour first."; return; }
+            if (!apply.IsEnabled)
+            {
+                paletteMessage.Foreground = Brushes.Firebrick;
+                paletteMessage.Text = "Choose a valid colour first.";
+                return;
+            }
             SendPaletteAction(() => palettes.AddColour(name.Text, chosen),
                 "Colour saved in your palette.", paletteMessage);
         });
@@ -279,6 +284,7 @@ public sealed class ColourPickerDialog : Window
                     var snapshot = canvasSnapshot();
                     if (snapshot is null)
                     {
+                        paletteMessage.Foreground = Brushes.Firebrick;
                         paletteMessage.Text = "There is no canvas image available to sample.";
                         return;
                     }
