@@ -188,6 +188,7 @@ public sealed partial class DesignerItem : ContentControl
     {
         if (Model.Type != DesignObjectType.Text || Model.Locked || TextEditor is null || length <= 0) return false;
         BeginTextEdit(selectAll: false, fitToContent: false);
+        if (!_editingText) return false;
         int boundedStart = Math.Max(0, start);
         int boundedLength = Math.Max(0, length);
         if (_textBox is not null)
