@@ -555,9 +555,9 @@ public sealed partial class DesignerItem : ContentControl
 
     /// <summary>
     /// Handles clicks in custom layout frames by hit-testing the presenter. A plain click sets a
-    /// new anchor. Shift keeps the current anchor, or the selection start when there is none. A
-    /// double click widens the selection to the run of non-whitespace around the point. A click
-    /// that hits no text position is left to normal handling.
+    /// new anchor. Shift keeps the current anchor, or takes the selection start when there is none
+    /// or the selection is empty. A double click widens the selection to the run of non-whitespace
+    /// around the point. A click that hits no text position is left to normal handling.
     /// </summary>
     private void CustomTextMouseDown(object sender, MouseButtonEventArgs e)
     {
@@ -570,7 +570,7 @@ public sealed partial class DesignerItem : ContentControl
         bool extending = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
         if (extending)
         {
-            _customSelectionAnchor ??= rich.Selection.Start;
+            if (_customSelectionAnchor is null || rich.Selection.IsEmpty) _customSelectionAnchor = rich.Selection.Start;
         }
         else
         {
@@ -642,8 +642,8 @@ public sealed partial class DesignerItem : ContentControl
     /// <summary>
     /// Redirects only Up, Down, Home and End without Control, using the presenter's line geometry.
     /// Other keys, and positions the presenter cannot give, are left to the editor. Shift extends
-    /// from the anchor, starting from the caret when none is set. Without Shift, the caret
-    /// collapses to the new position, which becomes the anchor.
+    /// from the anchor, starting from the caret when none is set or the selection is empty. Without
+    /// Shift, the caret collapses to the new position, which becomes the anchor.
     /// </summary>
     private void CustomTextKeyDown(object sender, KeyEventArgs e)
     {
@@ -660,7 +660,7 @@ public sealed partial class DesignerItem : ContentControl
         if (next is null) return;
         if ((Keyboard.Modifiers & ModifierKeys.Shift) != 0)
         {
-            _customSelectionAnchor ??= rich.CaretPosition;
+            if (_customSelectionAnchor is null || rich.Selection.IsEmpty) _customSelectionAnchor = rich.CaretPosition;
             rich.Selection.Select(_customSelectionAnchor, next);
         }
         else
@@ -673,14 +673,15 @@ public sealed partial class DesignerItem : ContentControl
     }
 
     /// <summary>
-    /// Scrolls the presenter so the caret is in view before measuring it, so the rectangle matches
-    /// the scrolled position. Empty tells the caller to use the native caret metrics.
+    /// When an event asked for a blink reset, scrolls the presenter so the caret is in view before
+    /// measuring it, so the rectangle matches the scrolled position. Empty tells the caller to use
+    /// the native caret metrics.
     /// </summary>
     private Rect CustomTextCaretRectangle()
     {
         if (!UsesCustomTextLayout || _richTextBox is not { } rich || _trackedTextPresenter is not { } presenter)
             return Rect.Empty;
-        presenter.EnsureCaretVisible(rich.CaretPosition);
+        if (_caretResetBlink) presenter.EnsureCaretVisible(rich.CaretPosition);
         return presenter.CaretRectangle(rich.CaretPosition);
     }
 }
