@@ -149,8 +149,13 @@ public static partial class LegacyPubImportService
                             // visible; only a reported 0 makes the cell transparent.
                             bool visible = ReadInt(() =>
                             {
-                                object? fill = item1.GetType().InvokeMember("Fill", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>());
-                                return fill!.GetType().InvokeMember("Visible", System.Reflection.BindingFlags.GetProperty, null, fill, Array.Empty<object>());
+                                object? fill = null;
+                                try
+                                {
+                                    fill = item1.GetType().InvokeMember("Fill", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>());
+                                    return fill!.GetType().InvokeMember("Visible", System.Reflection.BindingFlags.GetProperty, null, fill, Array.Empty<object>());
+                                }
+                                finally { ReleaseCom(fill); }
                             }, -1) != 0;
                             // Fill colours use an alpha-first form: a hidden fill becomes fully
                             // transparent white, and an unreadable visible fill becomes opaque
@@ -160,21 +165,47 @@ public static partial class LegacyPubImportService
                                 Type = DesignObjectType.Rectangle, Name = $"Table {shapeNo} R{row1}C{col1}", Xmm = cellX, Ymm = cellY, WidthMm = w4, HeightMm = h4, Rotation = rotation,
                                 FillColor = visible ? TryOfficeColorWithTransparency(() =>
                                 {
-                                    object? fill = item1.GetType().InvokeMember("Fill", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>());
-                                    object? foreColor = fill!.GetType().InvokeMember("ForeColor", System.Reflection.BindingFlags.GetProperty, null, fill, Array.Empty<object>());
-                                    return foreColor!.GetType().InvokeMember("RGB", System.Reflection.BindingFlags.GetProperty, null, foreColor, Array.Empty<object>());
+                                    object? fill = null;
+                                    object? foreColor = null;
+                                    try
+                                    {
+                                        fill = item1.GetType().InvokeMember("Fill", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>());
+                                        foreColor = fill!.GetType().InvokeMember("ForeColor", System.Reflection.BindingFlags.GetProperty, null, fill, Array.Empty<object>());
+                                        return foreColor!.GetType().InvokeMember("RGB", System.Reflection.BindingFlags.GetProperty, null, foreColor, Array.Empty<object>());
+                                    }
+                                    finally { ReleaseCom(foreColor); ReleaseCom(fill); }
                                 }, () =>
                                 {
-                                    object? fill = item1.GetType().InvokeMember("Fill", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>());
-                                    return fill!.GetType().InvokeMember("Transparency", System.Reflection.BindingFlags.GetProperty, null, fill, Array.Empty<object>());
+                                    object? fill = null;
+                                    try
+                                    {
+                                        fill = item1.GetType().InvokeMember("Fill", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>());
+                                        return fill!.GetType().InvokeMember("Transparency", System.Reflection.BindingFlags.GetProperty, null, fill, Array.Empty<object>());
+                                    }
+                                    finally { ReleaseCom(fill); }
                                 }, "#FFFFFFFF") : "#00FFFFFF",
                                 StrokeColor = TryOfficeColor(() =>
                                 {
-                                    object? border = item1.GetType().InvokeMember("BorderLeft", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>());
-                                    object? color = border!.GetType().InvokeMember("Color", System.Reflection.BindingFlags.GetProperty, null, border, Array.Empty<object>());
-                                    return color!.GetType().InvokeMember("RGB", System.Reflection.BindingFlags.GetProperty, null, color, Array.Empty<object>());
+                                    object? border = null;
+                                    object? color = null;
+                                    try
+                                    {
+                                        border = item1.GetType().InvokeMember("BorderLeft", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>());
+                                        color = border!.GetType().InvokeMember("Color", System.Reflection.BindingFlags.GetProperty, null, border, Array.Empty<object>());
+                                        return color!.GetType().InvokeMember("RGB", System.Reflection.BindingFlags.GetProperty, null, color, Array.Empty<object>());
+                                    }
+                                    finally { ReleaseCom(color); ReleaseCom(border); }
                                 }, "#FF404040"),
-                                StrokeWidthPt = Math.Max(0.25, ReadDouble(() => item1.GetType().InvokeMember("BorderLeft", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>()).GetType().InvokeMember("Weight", System.Reflection.BindingFlags.GetProperty, null, item1.GetType().InvokeMember("BorderLeft", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>()), Array.Empty<object>()), 0.75)),
+                                StrokeWidthPt = Math.Max(0.25, ReadDouble(() =>
+                                {
+                                    object? border = null;
+                                    try
+                                    {
+                                        border = item1.GetType().InvokeMember("BorderLeft", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>());
+                                        return border!.GetType().InvokeMember("Weight", System.Reflection.BindingFlags.GetProperty, null, border, Array.Empty<object>());
+                                    }
+                                    finally { ReleaseCom(border); }
+                                }, 0.75)),
                                 GroupId = groupId
                             };
                             // The rectangle is added before its text box so the text is layered
