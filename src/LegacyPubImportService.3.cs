@@ -42,6 +42,11 @@ namespace CaldeVio
                 // A failed Count read yields zero, so the loop does nothing; the value is then
                 // clamped to the batch-file limit, so a count of -3 becomes 0.
                 int shapeCount = ReadInt(() => shapes.Count, 0);
+                if (shapeCount > MaxBatchPubFiles)
+                {
+                    payload.Complete = false;
+                    payload.Warnings.Add("Publisher font scan reached its shape-count safety limit.");
+                }
                 shapeCount = Math.Clamp(shapeCount, 0, MaxBatchPubFiles);
                 // Collection indices are 1-based, and the loop exits as soon as any nested call
                 // clears Complete.
