@@ -2,7 +2,7 @@
  * Counts how many characters of a text range use each font, and runs the import in a child copy of
  * the same executable, then reads back what that child produced. The font scan checks each
  * character through COM within a shared character budget. If character-level reads fail, it
- * credits the whole scanned span to the range's own font and warns once per caller-held flag. The
+ * credits the uncounted rest of the scanned span to the range's own font and warns once per caller-held flag. The
  * import stages a source copy and fixed output and result paths in a fresh temp folder, then
  * starts the worker with a hidden argument and a timeout. It then turns the worker's JSON result
  * and converted file into an import result, deleting the folder afterward.
@@ -49,6 +49,7 @@ public static partial class LegacyPubImportService
             // the end marks the payload incomplete because text remains.
             int count = Math.Min(text.Length, remainingBudget);
             bool allCharactersSucceeded = true;
+            int countedCharacters = 0;
             // Character positions are 1-based here, so the loop runs from 1 through count
             // inclusive.
             for (int index = 1; index <= count; index++)
@@ -77,6 +78,7 @@ public static partial class LegacyPubImportService
                         fontName = fontName.Substring(0, 512);
 
                     payload.FontCharacterCounts[fontName] = payload.FontCharacterCounts.TryGetValue(fontName, out int existingCount) ? existingCount + 1 : 1;
+                    countedCharacters++;
                 }
                 catch
                 {
@@ -101,10 +103,11 @@ public static partial class LegacyPubImportService
                 {
                     if (fallbackFont.Length > 512)
                         fallbackFont = fallbackFont.Substring(0, 512);
-                    // The fallback adds the full scanned count to the range font. For example, a
-                    // failure at character 5 of 200 adds 200, even though the first four
+                    // The fallback adds the scanned characters not yet counted to the range font.
+                    // For example, a failure at character 5 of 200 adds 196, since the first four
                     // characters were already counted by their own fonts.
-                    payload.FontCharacterCounts[fallbackFont] = payload.FontCharacterCounts.TryGetValue(fallbackFont, out int priorCount) ? priorCount + count : count;
+                    int uncounted = count - countedCharacters;
+                    payload.FontCharacterCounts[fallbackFont] = payload.FontCharacterCounts.TryGetValue(fallbackFont, out int priorCount) ? priorCount + uncounted : uncounted;
                 }
                 // The ref flag makes this warning appear once per scan, not once per failing
                 // range.
