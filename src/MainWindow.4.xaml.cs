@@ -51,7 +51,7 @@ public partial class MainWindow
         // rich layout, decorations, letter spacing, a fixed frame or a non top-left origin are
         // rejected before anything is drawn.
         if ((!string.IsNullOrWhiteSpace(m.VectorPathData) || m.WordArtEffects?.HasPaint == true) ||
-            (m.Type == DesignObjectType.Text && _pdfRenderPage?.Items.Any(item => item.IsSelected && item.TableRowCount > 0 && item.TableColumnCount > 0) == true) ||
+            (m.Type == DesignObjectType.Text && m.TableRowCount > 0 && m.TableColumnCount > 0) ||
             m.Type == DesignObjectType.Image || m.Type == DesignObjectType.Group || m.Type == DesignObjectType.Ole ||
             (m.Type == DesignObjectType.Text && (m.TextFrameMode == TextFrameMode.FixedFrame || !string.IsNullOrWhiteSpace(m.RichTextRtfBase64) ||
                                                  m.RichTextParagraphMetrics?.Count > 0 || m.Underline || m.Strikethrough ||
