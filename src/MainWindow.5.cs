@@ -116,13 +116,18 @@ public partial class MainWindow
         }
         else if (propertyResult == PrinterPropertiesResult.Ok && updatedTicket is not null)
         {
-            // On the native path the printer cannot change, so offsets and copies carry over and
-            // the driver's raw DEVMODE is stored with the new ticket.
-            var updatedProfile = ReadActivePrintProfile() with
+            // On the native path copies carry over, offsets carry over only when the queue is the
+            // saved printer, and the driver's raw DEVMODE is stored with the new ticket.
+            var nativeCurrent = ReadActivePrintProfile();
+            bool nativeSamePrinter = string.Equals(nativeCurrent.PrinterFullName, queue.FullName,
+                StringComparison.OrdinalIgnoreCase);
+            var updatedProfile = nativeCurrent with
             {
                 PrinterFullName = queue.FullName,
                 PrintTicketBase64 = SerializePrintTicket(updatedTicket),
-                RawDevModeBase64 = rawDevMode
+                RawDevModeBase64 = rawDevMode,
+                OffsetXmm = nativeSamePrinter ? nativeCurrent.OffsetXmm : 0,
+                OffsetYmm = nativeSamePrinter ? nativeCurrent.OffsetYmm : 0
             };
             bool saved = WriteActivePrintProfile(updatedProfile);
             StatusText.Text = !UseDocumentPrintProfile && !saved
@@ -438,10 +443,12 @@ public partial class MainWindow
         // The write result is not used here. BackstageSavePrintSettings_Click checks
         // _lastSettingsSaveError instead.
         WriteActivePrintProfile(updated);
-        // Copies the clamped values back to the ribbon boxes and the backstage copies box, so both
+        // Copies the clamped values back to the ribbon boxes and the backstage boxes, so both
         // panels show what was stored.
         PrintOffsetXBox.Text = updated.OffsetXmm.ToString("0.##");
         PrintOffsetYBox.Text = updated.OffsetYmm.ToString("0.##");
+        BackstagePrintOffsetXBox.Text = updated.OffsetXmm.ToString("0.##");
+        BackstagePrintOffsetYBox.Text = updated.OffsetYmm.ToString("0.##");
         PrintCopiesBox.Text = copies.ToString();
         BackstageCopiesBox.Text = copies.ToString();
         return true;
