@@ -527,7 +527,7 @@ public partial class MainWindow
         else if (ctrl && e.Key == Key.Y) { Redo_Click(sender, new RoutedEventArgs()); e.Handled = true; }
         else if (ctrl && e.Key == Key.C) { Copy_Click(sender, new RoutedEventArgs()); e.Handled = true; }
         else if (ctrl && e.Key == Key.X) { Cut_Click(sender, new RoutedEventArgs()); e.Handled = true; }
-        else if (ctrl && shift && e.Key == Key.V) { PasteFromClipboard(true); e.Handled = true; }
+        else if (ctrl && shift && e.Key == Key.V) { PasteFromClipboard(false); e.Handled = true; }
         else if (ctrl && e.Key == Key.V) { PasteFromClipboard(true); e.Handled = true; }
         else if (ctrl && e.Key == Key.D) { Duplicate_Click(sender, new RoutedEventArgs()); e.Handled = true; }
         else if (ctrl && e.Key == Key.A) { SelectAll_Click(sender, new RoutedEventArgs()); e.Handled = true; }
