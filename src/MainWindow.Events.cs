@@ -85,11 +85,12 @@ public partial class MainWindow
         try
         {
             // If Save throws, the catch only logs it, the close still completes, and recovery
-            // Delete and Dispose are skipped.
+            // Delete and Dispose still run below.
             SettingsStore.Save(_settings);
-            _recovery.Delete();
-            _recovery.Dispose();
         }
         catch (Exception ex) { ErrorLogger.Log("Close settings/recovery cleanup", ex); }
+        try { _recovery.Delete(); }
+        catch (Exception ex) { ErrorLogger.Log("Close settings/recovery cleanup", ex); }
+        finally { _recovery.Dispose(); }
     }
 }
