@@ -154,6 +154,12 @@ public partial class MainWindow
             // Cleared in every outcome, including discarded or cancelled results; otherwise later
             // status updates would return early forever.
             _printerStatusProbeInFlight = false;
+
+            // A printer switch while this probe ran bumped the generation; its request was
+            // skipped because of the in-flight flag, so probe again for the current printer.
+            if (!_lifetimeCancellation.IsCancellationRequested &&
+                generation != _printerStatusProbeGeneration)
+                UpdateBackstagePrinterStatus();
         }
     }
 
@@ -370,7 +376,9 @@ public partial class MainWindow
             queueStartInfo.ArgumentList.Add(printerName);
             // When Process.Start returns no process object, this is treated as a failure so the
             // fallback path runs.
-            if (System.Diagnostics.Process.Start(queueStartInfo) is null)
+            using System.Diagnostics.Process? queueProcess =
+                System.Diagnostics.Process.Start(queueStartInfo);
+            if (queueProcess is null)
                 throw new InvalidOperationException("Windows did not open the printer queue window.");
         }
         catch (Exception ex)
@@ -381,7 +389,7 @@ public partial class MainWindow
                 Process.Start(new ProcessStartInfo("control.exe", "printers")
                 {
                     UseShellExecute = true
-                });
+                })?.Dispose();
                 StatusText.Text =
                     "Opened Windows Printers. Double-click the selected printer to view its queue.";
             }
