@@ -118,6 +118,8 @@ public static class PublisherTextReconstruction
                     // same alignment, so "ab\r" yields two paragraphs.
                     if (index == raw.Length || (c == '\r' && index == raw.Length - 1 && raw[index] == '\n'))
                     {
+                        if (paragraphs.Count >= MaximumParagraphs)
+                            throw new InvalidDataException("More than 2,000 paragraphs in one text frame.");
                         var empty = new PublisherParagraphData { Alignment = paragraph.Alignment };
                         empty.Runs.Add(new("", style));
                         paragraphs.Add(empty);
