@@ -1,5 +1,5 @@
 /*
- * Design constants of the compact editor theme. LegacyPubImportService.16.cs opens this class under
+ * Design constants of the compact editor theme. LegacyPubImportService.FlatteningAndReaders.cs opens this class under
  * the alias Palette but uses no member of it, so it is empty.
  */
 namespace CaldeVio.Models;
