@@ -1,4 +1,4 @@
-// Test-only: CaldeVio.2.cs (table model and rules) is linked into this plain net10.0 project, and its
+// Test-only: TableModel.cs (table model and rules) is linked into this plain net10.0 project, and its
 // TableMoveHandleLayout names System.Windows.Rect. This minimal struct lets that file compile here;
 // no test runs TableMoveHandleLayout against it.
 namespace System.Windows;
