@@ -2,8 +2,9 @@
  * Launches the publishing program through COM automation, turns off its macros, opens the given
  * document and walks pages 1 to at most 2000. For each page it scans the master page's shapes
  * (unless the page ignores its master) and then the page's own shapes into one shared font
- * payload. A running character count and a limit flag are passed by reference to every shape scan,
- * so the limit covers the whole document. The page loop stops once the payload is marked
+ * payload. A running character count and a flag for the one-time character-fallback warning are
+ * passed by reference to every shape scan, so the limit covers the whole document and the warning
+ * is given only once. The page loop stops once the payload is marked
  * incomplete, and a summary warning is then added. In every case the document is closed, the
  * program quits and each COM reference is released.
  */
@@ -26,7 +27,7 @@ public static partial class LegacyPubImportService
             object? doc = null;
             var payload = new PublisherFontScanPayload();
             int scanned = 0;
-            bool limitReached = false;
+            bool warnedCharacterFallback = false;
             try
             {
                 app = Activator.CreateInstance(publisherType!);
@@ -62,7 +63,8 @@ public static partial class LegacyPubImportService
                                 if (master is not null)
                                 {
                                     shapes = ((dynamic)master).Shapes;
-                                    if (shapes is not null) ScanPublisherShapeFonts(shapes, payload, ref scanned, ref limitReached);
+                                    if (shapes is not null)
+                                        ScanPublisherShapeFonts(shapes, payload, ref scanned, ref warnedCharacterFallback);
                                 }
                             }
                             catch (Exception ex)
@@ -85,7 +87,8 @@ public static partial class LegacyPubImportService
                         try
                         {
                             pageShapes = page.Shapes;
-                            if (pageShapes is not null) ScanPublisherShapeFonts(pageShapes, payload, ref scanned, ref limitReached);
+                            if (pageShapes is not null)
+                                ScanPublisherShapeFonts(pageShapes, payload, ref scanned, ref warnedCharacterFallback);
                         }
                         finally { ReleaseCom(pageShapes); }
                     }
