@@ -63,13 +63,13 @@ public static partial class LegacyPubImportService
             double rotatedWidth = Math.Max(0.5, sourceWidth * absCos + sourceHeight * absSin);
             double rotatedHeight = Math.Max(0.5, sourceWidth * absSin + sourceHeight * absCos);
             // This keeps the rotated box centred on the unrotated one: with the same shape,
-            // centerX = left + (40 - 20) / 2 = left + 10.
-            double centerX = geometricLeft + (sourceWidth - rotatedWidth) / 2;
-            double centerY = geometricTop + (sourceHeight - rotatedHeight) / 2;
+            // visualLeft = left + (40 - 20) / 2 = left + 10.
+            double visualLeft = geometricLeft + (sourceWidth - rotatedWidth) / 2;
+            double visualTop = geometricTop + (sourceHeight - rotatedHeight) / 2;
 
             return new PublisherPlacement(
-                centerX,
-                centerY,
+                visualLeft,
+                visualTop,
                 geometricLeft,
                 geometricTop,
                 sourceWidth,
