@@ -59,8 +59,8 @@ public static partial class LegacyPubImportService
                     return false;
                 }
 
-                double[] colMm = new double[cols];
-                double[] rowMm = new double[rows];
+                double[] columnWidths = new double[cols];
+                double[] rowHeights = new double[rows];
                 double colSum = 0;
                 double rowSum = 0;
                 // The automation collections are 1-based while the arrays are 0-based, hence c - 1
@@ -73,11 +73,11 @@ public static partial class LegacyPubImportService
                         col = columnsCollection.GetType().InvokeMember("Item", System.Reflection.BindingFlags.InvokeMethod, null, columnsCollection, new object[] { c });
                         // An item that comes back null counts as width 1, so the total stays
                         // positive and the later division by colSum is defined.
-                        if (col is null) { colMm[c - 1] = 1; colSum += 1; continue; }
+                        if (col is null) { columnWidths[c - 1] = 1; colSum += 1; continue; }
                         // Widths below 0.01, or unreadable ones (fallback 1), are lifted so no
                         // column collapses to zero.
-                        colMm[c - 1] = Math.Max(0.01, ReadDouble(() => col.GetType().InvokeMember("Width", System.Reflection.BindingFlags.GetProperty, null, col, Array.Empty<object>()), 1));
-                        colSum += colMm[c - 1];
+                        columnWidths[c - 1] = Math.Max(0.01, ReadDouble(() => col.GetType().InvokeMember("Width", System.Reflection.BindingFlags.GetProperty, null, col, Array.Empty<object>()), 1));
+                        colSum += columnWidths[c - 1];
                     }
                     finally { ReleaseCom(col); }
                 }
@@ -89,21 +89,21 @@ public static partial class LegacyPubImportService
                         // Rows are handled like columns: a null item becomes height 1 and every
                         // height is at least 0.01.
                         row = rowsCollection.GetType().InvokeMember("Item", System.Reflection.BindingFlags.InvokeMethod, null, rowsCollection, new object[] { r });
-                        if (row is null) { rowMm[r - 1] = 1; rowSum += 1; continue; }
-                        rowMm[r - 1] = Math.Max(0.01, ReadDouble(() => row.GetType().InvokeMember("Height", System.Reflection.BindingFlags.GetProperty, null, row, Array.Empty<object>()), 1));
-                        rowSum += rowMm[r - 1];
+                        if (row is null) { rowHeights[r - 1] = 1; rowSum += 1; continue; }
+                        rowHeights[r - 1] = Math.Max(0.01, ReadDouble(() => row.GetType().InvokeMember("Height", System.Reflection.BindingFlags.GetProperty, null, row, Array.Empty<object>()), 1));
+                        rowSum += rowHeights[r - 1];
                     }
                     finally { ReleaseCom(row); }
                 }
-                if (colSum <= 0) { for (int c = 0; c < cols; c++) colMm[c] = 1; colSum = cols; }
-                if (rowSum <= 0) { for (int r = 0; r < rows; r++) rowMm[r] = 1; rowSum = rows; }
+                if (colSum <= 0) { for (int c = 0; c < cols; c++) columnWidths[c] = 1; colSum = cols; }
+                if (rowSum <= 0) { for (int r = 0; r < rows; r++) rowHeights[r] = 1; rowSum = rows; }
 
                 double[] colStart = new double[cols + 1];
                 double[] rowStart = new double[rows + 1];
                 // Running sums give each column's left offset; for widths 20, 30, 50 the starts
                 // are 0, 20, 50, 100, so colStart[cols] equals colSum.
-                for (int c = 0; c < cols; c++) colStart[c + 1] = colStart[c] + colMm[c];
-                for (int r = 0; r < rows; r++) rowStart[r + 1] = rowStart[r] + rowMm[r];
+                for (int c = 0; c < cols; c++) colStart[c + 1] = colStart[c] + columnWidths[c];
+                for (int r = 0; r < rows; r++) rowStart[r + 1] = rowStart[r] + rowHeights[r];
 
                 // Tracks the row and column each cell reports for itself, so a grid position that
                 // reports an already emitted cell is skipped and such a cell yields one rectangle.
@@ -138,13 +138,13 @@ public static partial class LegacyPubImportService
                             // The cell's own width is preferred over its column width, so a cell
                             // reporting a width wider than its column keeps its full size; the
                             // column width is the fallback.
-                            double cellW = Math.Max(0.01, ReadDouble(() => item1.GetType().InvokeMember("Width", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>()), colMm[col1 - 1]));
-                            double cellH = Math.Max(0.01, ReadDouble(() => item1.GetType().InvokeMember("Height", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>()), rowMm[row1 - 1]));
+                            double cellW = Math.Max(0.01, ReadDouble(() => item1.GetType().InvokeMember("Width", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>()), columnWidths[col1 - 1]));
+                            double cellH = Math.Max(0.01, ReadDouble(() => item1.GetType().InvokeMember("Height", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>()), rowHeights[row1 - 1]));
                             // Cells are placed at their proportional positions inside the table frame.
-                            double w4 = Math.Max(0.5, w * cellW / colSum);
+                            double cellWidthMm = Math.Max(0.5, w * cellW / colSum);
                             // Continuing the example, a 30-wide cell becomes 150 × 30 / 100 = 45
                             // wide; 0.5 is the floor for both sides.
-                            double h4 = Math.Max(0.5, h * cellH / rowSum);
+                            double cellHeightMm = Math.Max(0.5, h * cellH / rowSum);
                             // An unreadable fill visibility falls back to -1, which counts as
                             // visible; only a reported 0 makes the cell transparent.
                             bool visible = ReadInt(() =>
@@ -162,7 +162,7 @@ public static partial class LegacyPubImportService
                             // white.
                             var cellObj = new DesignObjectModel
                             {
-                                Type = DesignObjectType.Rectangle, Name = $"Table {shapeNo} R{row1}C{col1}", Xmm = cellX, Ymm = cellY, WidthMm = w4, HeightMm = h4, Rotation = rotation,
+                                Type = DesignObjectType.Rectangle, Name = $"Table {shapeNo} R{row1}C{col1}", Xmm = cellX, Ymm = cellY, WidthMm = cellWidthMm, HeightMm = cellHeightMm, Rotation = rotation,
                                 FillColor = visible ? TryOfficeColorWithTransparency(() =>
                                 {
                                     object? fill = null;
@@ -228,7 +228,7 @@ public static partial class LegacyPubImportService
                                         // The text box takes exactly the rectangle's position,
                                         // size and rotation, with its name derived from the cell
                                         // name.
-                                        var tableTextObj = NewPublisherTextFromRange(trange, tableText, cellObj.Name + " text", cellX, cellY, w4, h4, rotation, result);
+                                        var tableTextObj = NewPublisherTextFromRange(trange, tableText, cellObj.Name + " text", cellX, cellY, cellWidthMm, cellHeightMm, rotation, result);
                                         // Margins are read in points (1.5 when unreadable),
                                         // converted to millimetres and kept non-negative.
                                         tableTextObj.TextMarginLeftMm = Math.Max(0.0, PtToMm(ReadDouble(() => item1.GetType().InvokeMember("MarginLeft", System.Reflection.BindingFlags.GetProperty, null, item1, Array.Empty<object>()), 1.5)));
