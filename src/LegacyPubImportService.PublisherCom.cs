@@ -30,13 +30,14 @@ public static partial class LegacyPubImportService
             // 96 dpi keeps very large pages (for example A0/A1) inside a sane memory budget. For
             // normal thumbnail/letterhead pages render at 300 dpi so exact appearance does not look
             // soft in JalveLor, especially when the source page contains its own background/text.
-            int dpi = Math.Max(model.WidthMm, model.HeightMm) <= 500 ? 3 : Math.Max(model.WidthMm, model.HeightMm) <= 1000 ? 2 : 1;
+            int pictureResolution = Math.Max(model.WidthMm, model.HeightMm) <= 500 ? 3
+                : Math.Max(model.WidthMm, model.HeightMm) <= 1000 ? 2 : 1;
             // This stays true unless the retry below runs, and it selects which warning is added
             // at the end.
             bool requestedHighResolution = true;
             try
             {
-                try { page.SaveAsPicture(imagePath, "PNG", dpi); }
+                try { page.SaveAsPicture(imagePath, "PNG", pictureResolution); }
                 catch
                 {
                     // Some Publisher page objects reject an explicit custom resolution. Retry once
@@ -85,10 +86,10 @@ public static partial class LegacyPubImportService
                 // content is no longer editable.
                 result.ImageObjects++;
                 result.FlattenedObjects++;
-                if (dpi < 3)
+                if (pictureResolution < 3)
                 {
-                    int rendered = dpi == 2 ? 150 : 96;
-                    result.Warnings.Add($"Page {pageNo}: the publication page is unusually large, so Exact appearance mode used Publisher's {rendered} dpi page render to keep memory use safe.");
+                    int renderedDpi = pictureResolution == 2 ? 150 : 96;
+                    result.Warnings.Add($"Page {pageNo}: the publication page is unusually large, so Exact appearance mode used Publisher's {renderedDpi} dpi page render to keep memory use safe.");
                 }
                 else if (!requestedHighResolution)
                     result.Warnings.Add($"Page {pageNo}: Publisher rejected the explicit 300 dpi page-render request and used its default picture resolution instead. Appearance is Publisher-rendered, but print sharpness should be checked.");
