@@ -47,16 +47,16 @@ public static partial class LegacyPubImportService
             {
                 // Width and height are read in points and converted to mm. A failed read falls
                 // back to 20 pt (about 7.06 mm), with a floor of 0.5 mm. These values only choose
-                // the render scale.
+                // the render resolution.
                 double width = Math.Max(0.5, PtToMm(ReadDouble(() => shape.Width, 20)));
                 double height = Math.Max(0.5, PtToMm(ReadDouble(() => shape.Height, 20)));
                 // For example, a 150 × 700 mm shape has a longest side of 700, which falls in the
-                // middle band, so the scale is 2.
+                // middle band, so the picture resolution code is 2.
                 double longestMm = Math.Max(width, height);
                 // Publisher's GDI path caps around ~3 pixels/mm. Use supersampling for
                 // important small objects, but scale back very large objects so pages
                 // with many diagrams or receipt ornaments cannot exhaust memory.
-                int scale = longestMm <= 500 ? 3 : longestMm <= 1000 ? 2 : 1;
+                int pictureResolution = longestMm <= 500 ? 3 : longestMm <= 1000 ? 2 : 1;
                 // Placement is read before the shape is unrotated or unflipped. The restore values
                 // and the overlay's rotation and flips therefore come from the original
                 // orientation.
@@ -85,11 +85,11 @@ public static partial class LegacyPubImportService
                         flippedV = true;
                     }
 
-                    // If the scaled call throws, the shape is saved again at the default
-                    // resolution.
+                    // If the call with an explicit resolution throws, the shape is saved again
+                    // at the default resolution.
                     try
                     {
-                        shape.SaveAsPicture(path, scale);
+                        shape.SaveAsPicture(path, pictureResolution);
                     }
                     catch
                     {
