@@ -123,7 +123,7 @@ public static partial class LegacyPubImportService
         // An unparseable mode fails with exit code 2 before any path checks, and no result file is
         // written.
         if (args.Length == 5 && !Enum.TryParse(args[4], true, out mode)) { exitCode = 2; return true; }
-        bool staCanExecute = false;
+        bool outputLocationValidated = false;
         try
         {
             source = Path.GetFullPath(source); resultPath = Path.GetFullPath(resultPath); outputPath = Path.GetFullPath(outputPath);
@@ -143,7 +143,7 @@ public static partial class LegacyPubImportService
 
             // Set only after every check passes, so a validation failure never writes result.json
             // to a location that was just rejected.
-            staCanExecute = true;
+            outputLocationValidated = true;
             LegacyPubImportResult result = PublisherComImporter.ImportInCurrentSta(source, mode);
             // The project is saved before the result JSON, so a successful result.json means the
             // converted document was already written.
@@ -167,7 +167,7 @@ public static partial class LegacyPubImportService
         {
             // A failure payload is written only when the output location was validated. Errors
             // while writing it are swallowed, so exit code 2 is still returned.
-            if (staCanExecute)
+            if (outputLocationValidated)
             {
                 try
                 {
@@ -192,7 +192,7 @@ public static partial class LegacyPubImportService
     private static bool RunPublisherFontScanWorker(string source, string manifestPath, out int exitCode)
     {
         exitCode = 0;
-        bool staCanExecute = false;
+        bool outputLocationValidated = false;
         try
         {
             source = Path.GetFullPath(source);
@@ -205,7 +205,7 @@ public static partial class LegacyPubImportService
             if (!manifestDir.StartsWith(expectedRoot, StringComparison.OrdinalIgnoreCase) || !Path.GetFileName(manifestPath).Equals("fonts.json", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Invalid isolated Publisher font-scan output location.");
 
-            staCanExecute = true;
+            outputLocationValidated = true;
             var payload = PublisherComImporter.ScanFontsInCurrentSta(source);
             // Success is set to true here, once the scan has returned without throwing.
             payload.Success = true;
@@ -215,7 +215,7 @@ public static partial class LegacyPubImportService
         }
         catch (Exception ex)
         {
-            if (staCanExecute)
+            if (outputLocationValidated)
             {
                 try
                 {
