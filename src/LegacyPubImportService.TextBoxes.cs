@@ -16,9 +16,9 @@ public static partial class LegacyPubImportService
 {
     private static partial class PublisherComImporter
     {
-        #region REGION
+        #region Publisher text box import
         
-        #region METHOD
+        #region NewPublisherText
 
         /// <summary>
         /// When result is null, warnings are skipped but the object is still built; h is stored
