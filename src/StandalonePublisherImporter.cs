@@ -95,11 +95,11 @@ public static class StandalonePublisherImporter
             return StaTask.Run(() => Import(source, mode, cancellationToken), "JalveLor offline Publisher import")
                 .GetAwaiter().GetResult();
         cancellationToken.ThrowIfCancellationRequested();
-        var source0 = new FileInfo(source);
-        if (!source0.Exists) throw new FileNotFoundException("The Publisher file could not be found.", source);
+        var sourceFile = new FileInfo(source);
+        if (!sourceFile.Exists) throw new FileNotFoundException("The Publisher file could not be found.", source);
         if (!LegacyPubImportService.IsPubPath(source)) throw new InvalidDataException("Choose a Publisher .pub file.");
         // Zero-length files are rejected here as well as oversized ones, before any work is done.
-        if (source0.Length <= 0 || source0.Length > MaxSourceBytes) throw new InvalidDataException("The Publisher file is empty or exceeds the 512 MB import limit.");
+        if (sourceFile.Length <= 0 || sourceFile.Length > MaxSourceBytes) throw new InvalidDataException("The Publisher file is empty or exceeds the 512 MB import limit.");
         // The bundle is verified before any temporary folder exists, so a damaged install fails
         // without leaving files behind.
         var converter = VerifyBundle();
@@ -112,12 +112,12 @@ public static class StandalonePublisherImporter
             var snapshot = Path.Combine(temporary, "source.pub");
             // Length and last-write time are captured before copying and compared afterwards to
             // detect a source that changed mid-copy.
-            long expected = source0.Length; var expectedModified = source0.LastWriteTimeUtc;
+            long expected = sourceFile.Length; var expectedModified = sourceFile.LastWriteTimeUtc;
             {
                 // ReadWrite and Delete sharing lets the copy open a file that another program
                 // still holds open for writing; the checks after the copy catch any change made
                 // meanwhile.
-                using var input = new FileStream(source0.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                using var input = new FileStream(sourceFile.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
                 using var output = new FileStream(snapshot, FileMode.CreateNew, FileAccess.Write, FileShare.None);
                 var buffer = new byte[128 * 1024]; int count; long copied = 0;
                 // Counting bytes during the copy bounds the snapshot even if the file grows after
@@ -129,7 +129,7 @@ public static class StandalonePublisherImporter
             }
             // This second comparison runs after both streams are closed: the refreshed length and
             // timestamp must still match, otherwise the snapshot could mix old and new content.
-            cancellationToken.ThrowIfCancellationRequested(); source0.Refresh(); if (!source0.Exists || source0.Length != expected || source0.LastWriteTimeUtc != expectedModified) throw new InvalidDataException("The source file changed while its working copy was being created. Save the source and retry.");
+            cancellationToken.ThrowIfCancellationRequested(); sourceFile.Refresh(); if (!sourceFile.Exists || sourceFile.Length != expected || sourceFile.LastWriteTimeUtc != expectedModified) throw new InvalidDataException("The source file changed while its working copy was being created. Save the source and retry.");
             var xhtml = Path.Combine(temporary, "publication.xhtml"); var metadata = Path.Combine(temporary, "publication.json");
             // The converter reads only the snapshot and writes the XHTML pages and JSON metadata
             // into the same private folder.
