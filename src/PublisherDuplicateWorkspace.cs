@@ -25,7 +25,7 @@ public static class PublisherDuplicateWorkspace
 
         dynamic original = originalObject;
         object? duplicate = null;
-        object? duplicateGroup = null;
+        object? ungroupedRange = null;
         var expanded = new List<object>();
         // These flags decide in the finally block what may be deleted: the ungrouped range only
         // once inspected, the bare duplicate only when its ID differs from the source.
@@ -78,15 +78,15 @@ public static class PublisherDuplicateWorkspace
             }
 
             // From here on the finally block deletes this child range instead of the duplicate.
-            duplicateGroup = publisherDuplicate.Ungroup();
-            if (duplicateGroup is null)
+            ungroupedRange = publisherDuplicate.Ungroup();
+            if (ungroupedRange is null)
             {
                 throw new PublisherWorkspaceDirtyException(
                     "Publisher ungrouped a duplicate without returning its children; import was stopped for safety.");
             }
 
-            dynamic group = duplicateGroup;
-            int count = Convert.ToInt32(group.Count);
+            dynamic range = ungroupedRange;
+            int count = Convert.ToInt32(range.Count);
             if (count < 1 || count > 50_000)
                 throw new InvalidDataException("Invalid expanded-group object count.");
 
@@ -95,7 +95,7 @@ public static class PublisherDuplicateWorkspace
             // before its ID check so a rejected child is still released.
             for (int i = 1; i <= count; i++)
             {
-                object child = group.Item(i) ?? throw new InvalidDataException("Publisher returned a missing group child.");
+                object child = range.Item(i) ?? throw new InvalidDataException("Publisher returned a missing group child.");
                 expanded.Add(child);
                 int childId = Convert.ToInt32(((dynamic)child).ID);
                 if (childId == sourceId || !seenIds.Add(childId))
@@ -118,7 +118,7 @@ public static class PublisherDuplicateWorkspace
             {
                 // A range that failed the identity loop is left in place because it might contain
                 // the original; this throw is caught below and reported as a cleanup failure.
-                if (duplicateGroup is not null)
+                if (ungroupedRange is not null)
                 {
                     if (!duplicateWasInspected)
                     {
@@ -126,7 +126,7 @@ public static class PublisherDuplicateWorkspace
                             "The duplicated child range could not be proven independent. It was not deleted; discard the isolated publication.");
                     }
 
-                    ((dynamic)duplicateGroup).Delete();
+                    ((dynamic)ungroupedRange).Delete();
                 }
                 else if (duplicateIsIndependent && duplicate is not null)
                 {
@@ -141,7 +141,7 @@ public static class PublisherDuplicateWorkspace
             // Wrappers are released whether or not deletion succeeded.
             foreach (object child in expanded)
                 Release(child);
-            Release(duplicateGroup);
+            Release(ungroupedRange);
             Release(duplicate);
 
             // Throwing from finally replaces any exception already leaving the try block.
