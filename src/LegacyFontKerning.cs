@@ -141,11 +141,11 @@ internal static class LegacyFontKerning
         // IsAvailable is true while Adjustment yields zero.
         if (hasGpos || !tables.TryGetValue(0x6B65726E, out var kern)) return new FaceData(hasGpos, unitsPerEm, pairs);
         if (kern.Length < 4 || U16(kern.Offset) != 0) return Unavailable;
-        var tableCount2 = U16(kern.Offset + 2);
+        var kernSubtableCount = U16(kern.Offset + 2);
         var offset = kern.Offset + 4;
         var end = kern.Offset + kern.Length;
-        if (tableCount2 > 256) return Unavailable;
-        for (var table = 0; table < tableCount2; table++)
+        if (kernSubtableCount > 256) return Unavailable;
+        for (var table = 0; table < kernSubtableCount; table++)
         {
             if (offset + 6 > end) return Unavailable;
             var subtableLength = U16(offset + 2);
