@@ -70,10 +70,10 @@ public static class TemplateGalleryOrdering
     /// </summary>
     public static TemplateEntry CreateBlankEntry()
     {
-        var create = BlankPreset;
-        var options = DocumentPresetFactory.Defaults(create);
+        var preset = BlankPreset;
+        var options = DocumentPresetFactory.Defaults(preset);
         options.MarginMm = 0;
-        var document = DocumentPresetFactory.Create(create, options);
+        var document = DocumentPresetFactory.Create(preset, options);
         document.ShowMargins = false;
         document.Title = "Blank document";
         foreach (var page in document.Pages)
