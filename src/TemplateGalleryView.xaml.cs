@@ -74,10 +74,10 @@ public partial class TemplateGalleryView : UserControl
     private string _previewKey = "";
     private string _fontWarning = "";
     /// <summary>
-    /// `_loadGeneration` rises with each load so a late listing is dropped. `_selectionGeneration`
+    /// `_loadGeneration` rises with each load so a late listing is dropped. `_previewGeneration`
     /// rises with each render and in CancelPreviews so a late bitmap is dropped.
     /// </summary>
-    private int _page, _loadGeneration, _selectionGeneration;
+    private int _page, _loadGeneration, _previewGeneration;
     private Func<bool> _canEdit = () => true;
     /// <summary>
     /// `_updating` makes handlers ignore control changes made by code. `_presetDirty` marks option
@@ -679,7 +679,7 @@ public partial class TemplateGalleryView : UserControl
         _previewCancellation?.Dispose();
         _previewCancellation = new CancellationTokenSource();
         var token = _previewCancellation.Token;
-        int generation = ++_selectionGeneration;
+        int generation = ++_previewGeneration;
         // Clamps the index so a page beyond the document's end still picks a real page.
         var page = _previewDocument.Pages[Math.Clamp(_page, 0, _previewDocument.Pages.Count - 1)];
         // Example: a 210 × 297 mm page in a two-page document shows "210 × 297 mm · Portrait · 2
@@ -697,7 +697,7 @@ public partial class TemplateGalleryView : UserControl
             // but the key ignores it.
             var bitmap = await _cache.GetAsync(_previewKey + ":" + _page.ToString(), page,
                 1000, ShowGuides.IsChecked == true, token);
-            if (generation != _selectionGeneration || token.IsCancellationRequested) return;
+            if (generation != _previewGeneration || token.IsCancellationRequested) return;
             PreviewImage.Source = bitmap;
             // After a successful render the status shows the font warning, or a reminder when
             // options were edited during the render.
@@ -708,7 +708,7 @@ public partial class TemplateGalleryView : UserControl
         {
             // Errors from a superseded render are dropped so they do not overwrite the newer
             // preview's status.
-            if (generation != _selectionGeneration) return;
+            if (generation != _previewGeneration) return;
             PreviewImage.Source = null;
             PreviewStatus.Text = "Preview unavailable: " + ex.Message;
         }
@@ -812,14 +812,14 @@ public partial class TemplateGalleryView : UserControl
     }
 
     /// <summary>
-    /// Cancels thumbnail and preview work and bumps the selection generation, so a render that
+    /// Cancels thumbnail and preview work and bumps the preview generation, so a render that
     /// finishes despite cancellation is still discarded. The load itself keeps running.
     /// </summary>
     private void CancelPreviews()
     {
         _thumbnailCancellation?.Cancel();
         _previewCancellation?.Cancel();
-        _selectionGeneration++;
+        _previewGeneration++;
     }
 
     private void Gallery_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
