@@ -32,7 +32,7 @@ public static partial class LegacyPubImportService
             {
                 app = Activator.CreateInstance(publisherType!);
                 if (app is null) throw new InvalidOperationException("Could not start Microsoft Publisher.");
-                dynamic application = (dynamic)app!;
+                dynamic application = app;
                 // Macros are turned off before Open so the document is never loaded while they are
                 // enabled.
                 PublisherAutomationSafety.DisableMacros(app);

@@ -40,7 +40,7 @@ public static partial class LegacyPubImportService
         /// </summary>
         private static (double WidthMm, double HeightMm) ExtractPageSize(XDocument content, XDocument styles)
         {
-            var documents = new[] { styles, content }.Where(x => x != null).Cast<XDocument>();
+            var documents = new[] { styles, content }.Where(x => x != null);
             foreach (var doc in documents)
             {
                 foreach (var element in doc.Descendants())

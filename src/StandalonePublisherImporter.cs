@@ -999,8 +999,7 @@ public static class StandalonePublisherImporter
             {
                 // The count check above guarantees an entry for every text element, so this lookup
                 // cannot miss.
-                var model = BuildNativeText(nativeByIndex[nodeIndex[node]], result);
-                page.Items.Add(model); result.TextObjects++;
+                page.Items.Add(BuildNativeText(nativeByIndex[nodeIndex[node]], result)); result.TextObjects++;
             }
             else if (node.Name == Svg + "image" && pictureIndex.TryGetValue(node, out var idx) && nativePicturesByIndex.TryGetValue(idx, out var nativePicture))
             {
@@ -1197,7 +1196,7 @@ public static class StandalonePublisherImporter
             for (int spanIndex = 0; spanIndex < spanValues.Count; spanIndex++)
             {
                 var span = spanValues[spanIndex];
-                var sp = ReadProperties(span.GetProperty("properties")); var span0 = span.GetProperty("text"); var value = span0.GetString() ?? "";
+                var sp = ReadProperties(span.GetProperty("properties")); var value = span.GetProperty("text").GetString() ?? "";
                 // Only the paragraph's last span goes through RemoveStructuralTerminator, and this
                 // happens before line breaks are normalized.
                 if (spanIndex == spanValues.Count - 1) value = PublisherTextReconstruction.RemoveStructuralTerminator(value);
