@@ -63,11 +63,10 @@ public sealed class ColourPickerDialog : Window
         Owner = owner;
         Width = 570; Height = 770; MinWidth = 440;
         MinHeight = 430;
-        var preferredHeight = 430d;
         var workArea = SystemParameters.WorkArea;
         // MaxHeight is the work area less 40 pixels, but never below 430; a 1040-pixel work area
         // gives 1000.
-        MaxHeight = Math.Max(preferredHeight, workArea.Height - 40);
+        MaxHeight = Math.Max(MinHeight, workArea.Height - 40);
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = Brushes.White;
         Foreground = new SolidColorBrush(Color.FromRgb(35, 39, 47));

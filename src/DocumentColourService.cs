@@ -536,7 +536,6 @@ public static class DocumentColourService
             if (!pixels.AsSpan(i, 4).SequenceEqual(pixels.AsSpan(0, 4))) return null;
         // Bytes at offsets 3, 2, 1, 0 are alpha, red, green and blue, and ToString returns
         // #AARRGGBB.
-        Color color = Color.FromArgb(pixels[3], pixels[2], pixels[1], pixels[0]);
-        return color.ToString();
+        return Color.FromArgb(pixels[3], pixels[2], pixels[1], pixels[0]).ToString();
     }
 }

@@ -54,8 +54,7 @@ public static class ElementCatalog
         double widthMm = preset.WidthMm, heightMm = preset.HeightMm;
         // Geometry.Bounds measures the path outline without any pen, so the stroke thickness is
         // handled separately through strokeDip.
-        var geometry = Geometry.Parse(preset.PathData);
-        var bounds = geometry.Bounds;
+        var bounds = Geometry.Parse(preset.PathData).Bounds;
         // The stroke width is given in points. It is converted to DIPs so it can be subtracted
         // from the box size in the same unit.
         double strokeDip = Units.PtToDip(preset.StrokeWidthPt);

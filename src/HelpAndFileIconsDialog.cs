@@ -51,7 +51,7 @@ public sealed class HelpAndFileIconsDialog : Window
         Add("Report an Issue", () => Process.Start(new ProcessStartInfo("https://www.vendor-site.example/contact") { UseShellExecute = true }));
         // The settings callback receives this dialog as its window argument rather than the main
         // window.
-        if (openSettings is not null) { Action<Window>? settingsAction = openSettings; Add("Printing & export settings…", () => settingsAction(this)); }
+        if (openSettings is not null) Add("Printing & export settings…", () => openSettings(this));
         Add("Saved projects use .jalvelor. The installer registers the JalveLor logo. A portable build can register its current executable below. This is optional and is never done silently at startup.");
         Add("Register JalveLor project icons for this user…", () =>
         {

@@ -175,7 +175,7 @@ public sealed class TableEditorView : Grid
     /// </summary>
     internal static TextBox MakeEditor(TableCellModel cell)
     {
-        TextBox editor = new()
+        return new TextBox
         {
             Text = cell.Text,
             FontFamily = new FontFamily(cell.FontFamily),
@@ -204,7 +204,6 @@ public sealed class TableEditorView : Grid
             MinWidth = 0,
             MinHeight = 0
         };
-        return editor;
     }
 
     /// <summary>
