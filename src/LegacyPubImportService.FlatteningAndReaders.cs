@@ -282,7 +282,7 @@ public static partial class LegacyPubImportService
                 {
                     // The long cast keeps the sum from overflowing. For example, a baseline of
                     // 49,990 with 20 children exceeds 50,000 and aborts.
-                    if ((long)baseline + children.Count > 50_000)
+                    if ((long)baseline + children.Count > MaxPublisherObjectsPerPage)
                         throw new InvalidDataException("Expanded group exceeds the object limit.");
                     foreach (dynamic child in children)
                     {

@@ -57,8 +57,8 @@ namespace CaldeVio
                     if (count == 0) return false;
                     // For example, with 49,990 shapes already counted and 20 children, 50,010
                     // exceeds the limit and the whole conversion is aborted.
-                    if (importedShapeCount + count > 50000)
-                        throw new InvalidDataException($"Page {pageNo} contains more than {50000:N0} objects after expanding Publisher groups.");
+                    if (importedShapeCount + count > MaxPublisherObjectsPerPage)
+                        throw new InvalidDataException($"Page {pageNo} contains more than {MaxPublisherObjectsPerPage:N0} objects after expanding Publisher groups.");
 
                     // The group item collection is indexed from 1, so the loop runs from 1 to
                     // count inclusive.

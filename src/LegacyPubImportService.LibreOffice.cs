@@ -136,7 +136,7 @@ public static partial class LegacyPubImportService
             // The size is checked before the zip is opened: an empty file and anything above 2 GiB
             // are rejected outright.
             if (!odgInfo.Exists || odgInfo.Length <= 0) throw new InvalidDataException("The converted ODG file is missing or empty.");
-            if (odgInfo.Length > 2147483648L) throw new InvalidDataException("The converted ODG file is too large to import safely.");
+            if (odgInfo.Length > MaxOdgBytes) throw new InvalidDataException("The converted ODG file is too large to import safely.");
             using var zip = ZipFile.OpenRead(odgPath);
             var content = LoadXml(zip, "content.xml");
             var styles = TryLoadXml(zip, "styles.xml");
@@ -184,7 +184,7 @@ public static partial class LegacyPubImportService
                     try
                     {
                         ImportOdgNode(zip, node, page, result, styleMap, fillImageMap, pageNo, 0);
-                        if (page.Items.Count > 50000)
+                        if (page.Items.Count > MaxPublisherObjectsPerPage)
                             throw new InvalidDataException($"Page {pageNo} exceeds JalveLor's 50,000-object safe import limit.");
                     }
                     catch (InvalidDataException) { throw; }
@@ -208,7 +208,7 @@ public static partial class LegacyPubImportService
             // Depth counts group nesting, starting at 0 for elements directly under a page, so the
             // 129th nested level throws.
             if (depth > 128) throw new InvalidDataException($"Page {pageNo} contains drawing groups nested more than 128 levels deep.");
-            if (page.Items.Count > 50000) throw new InvalidDataException($"Page {pageNo} exceeds JalveLor's 50,000-object safe import limit.");
+            if (page.Items.Count > MaxPublisherObjectsPerPage) throw new InvalidDataException($"Page {pageNo} exceeds JalveLor's 50,000-object safe import limit.");
             string tag = node.Name.LocalName;
             // Placement is read even for groups, which ignore it because their children read their
             // own.
@@ -308,7 +308,7 @@ public static partial class LegacyPubImportService
                 throw new InvalidDataException($"Page {pageNo} contains a {rowCount} × {colCount} table above JalveLor's editable-table safety limit.");
             // The worst case is two objects per cell; for example, a 100 × 100 table projects
             // 20,000 objects, so with 35,000 items already on the page the total of 55,000 throws.
-            if (page.Items.Count + (long)rowCount * colCount * 2L > 50000L)
+            if (page.Items.Count + (long)rowCount * colCount * 2L > MaxPublisherObjectsPerPage)
                 throw new InvalidDataException($"Page {pageNo} table would exceed JalveLor's 50,000-object safe import limit.");
             // Column widths default to 1.0 and are used only as relative weights, because they are
             // scaled to the box width below.

@@ -213,7 +213,7 @@ public static partial class LegacyPubImportService
             // "./Pictures/a%20b.png" looks up "Pictures/a b.png".
             string normalized = Uri.UnescapeDataString(href.TrimStart('.', '/').Replace('\\', '/'));
             var entry = archive.GetEntry(normalized);
-            if (entry == null || entry.Length <= 0 || entry.Length > 300L * 1024 * 1024) return false;
+            if (entry == null || entry.Length <= 0 || entry.Length > MaxOdgImageBytes) return false;
             var extension = Path.GetExtension(normalized).ToLowerInvariant();
             if (extension != ".png" && extension != ".jpg" && extension != ".bmp" && extension != ".gif" && extension != ".tif" && extension != ".jpeg" && extension != ".tiff")
                 return false;

@@ -53,8 +53,8 @@ public static partial class LegacyPubImportService
                 if (!exactInfo.Exists || exactInfo.Length <= 0) throw new InvalidDataException($"Publisher did not create the rendered image for page {pageNo}.");
                 // The file size is checked before decoding so an oversized picture is never loaded
                 // into memory.
-                if (exactInfo.Length > 300L * 1024 * 1024)
-                    throw new InvalidDataException($"Publisher rendered page {pageNo} to an image larger than JalveLor's {300L:N0} MB safety limit.");
+                if (exactInfo.Length > MaxPublisherRenderedPageBytes)
+                    throw new InvalidDataException($"Publisher rendered page {pageNo} to an image larger than JalveLor's {MaxPublisherRenderedPageBytes / 1024 / 1024:N0} MB safety limit.");
                 BitmapSource exact = ImageHelpers.LoadBitmap(imagePath);
                 if (exact.PixelWidth <= 0 || exact.PixelHeight <= 0) throw new InvalidDataException($"Publisher returned an invalid rendered image for page {pageNo}.");
 
@@ -116,8 +116,8 @@ public static partial class LegacyPubImportService
             int shapeCount = Math.Max(0, ReadInt(() => shapes.Count, 0));
             // The limit applies to the total across every collection on the page, using the shared
             // counter, not to this collection alone.
-            if (importedShapeCount + shapeCount > 50000)
-                throw new InvalidDataException($"Page {pageNumber} contains more than {50000:N0} page/master objects and exceeds JalveLor's safe import limit.");
+            if (importedShapeCount + shapeCount > MaxPublisherObjectsPerPage)
+                throw new InvalidDataException($"Page {pageNumber} contains more than {MaxPublisherObjectsPerPage:N0} page/master objects and exceeds JalveLor's safe import limit.");
             // The collection is indexed from 1 to Count inclusive.
             for (int n = 1; n <= shapeCount; n++)
             {

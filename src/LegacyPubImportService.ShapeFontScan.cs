@@ -92,9 +92,9 @@ namespace CaldeVio
                         }
                         catch
                         {
-                            // Only failures on types 1, 2 or the text-frame type mark the scan
+                            // Only failures on auto shapes, callouts or text frames mark the scan
                             // incomplete; failures on other shape types are ignored.
-                            if (type is 1 or 2 || type == PbTextFrame)
+                            if (type is PbAutoShape or PbCallout || type == PbTextFrame)
                             {
                                 payload.Complete = false;
                                 payload.Warnings.Add("Publisher could not expose a potentially text-bearing shape during font preflight.");
@@ -108,7 +108,7 @@ namespace CaldeVio
 
                         // Group handling runs after the text attempt, so a group that also exposes
                         // a text frame has both scanned.
-                        if (type == PbGroupWizard || type == 6)
+                        if (type == PbGroupWizard || type == PbGroup)
                         {
                             dynamic? groupItems = null;
                             try

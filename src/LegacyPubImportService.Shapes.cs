@@ -47,7 +47,7 @@ public static partial class LegacyPubImportService
 
             // The group path always returns. It tries expansion into native children first, then
             // one picture of the whole group, and adds a warning only when both fail.
-            if (type == 6 || type == PbGroupWizard)
+            if (type == PbGroup || type == PbGroupWizard)
             {
                 if (TryImportPublisherGroup(shape, page, result, temp, pageNo, shapeNo, ref importedShapeCount, inheritedGroupId, groupDepth))
                     return;
@@ -97,7 +97,7 @@ public static partial class LegacyPubImportService
                 TryImportPublisherTable(shape, page, result, x, y, width, height, rotation, locallyNativeGroupId, pageNo, shapeNo))
                 return;
 
-            if (type == 9)
+            if (type == PbLine)
             {
                 // Fill is not checked for lines. If the line cannot be flattened, a native line is
                 // still added after the warning, so its styling may differ from the original.
@@ -139,7 +139,7 @@ public static partial class LegacyPubImportService
                     return;
             }
 
-            if (type == 1 || type == 2 || type == PbTextFrame)
+            if (type == PbAutoShape || type == PbCallout || type == PbTextFrame)
             {
                 // If AutoShapeType cannot be read, text frames default to 1 and other shapes to
                 // -1. A plain text frame with no visible fill or line produces text only, with no
