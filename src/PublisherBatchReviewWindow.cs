@@ -14,7 +14,7 @@ public sealed class PublisherBatchReviewWindow:Window{ObservableCollection<strin
  /// </summary>
  public IReadOnlyList<string> SourceFiles{get;private set;}=[];
  public PublisherBatchReviewWindow(Window owner,IReadOnlyList<string> sourceFiles,IReadOnlyList<string>? scanWarnings=null){
-  ArgumentNullException.ThrowIfNull(sourceFiles); if(sourceFiles.Count>100000) throw new ArgumentException($"A batch can contain up to {100000:N0} files.");
+  ArgumentNullException.ThrowIfNull(sourceFiles); if(sourceFiles.Count>PublisherBatchDiscovery.MaxFiles) throw new ArgumentException($"A batch can contain up to {PublisherBatchDiscovery.MaxFiles:N0} files.");
   // seen.Add returns false for a path already added, so Where drops repeats and keeps the first
   // one in input order. For example, "C:\a\x.pub" and "c:\A\X.PUB" become one entry.
   var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase); _paths=new(sourceFiles.Select(Path.GetFullPath).Where(seen.Add));
