@@ -54,14 +54,14 @@ public static class TableClipboard
             fields.Add(current.ToString());
             current.Clear();
             afterQuote = false;
-            if (fields.Count > 50) throw new ArgumentException("Too many pasted columns.");
+            if (fields.Count > TableValidation.MaxColumns) throw new ArgumentException("Too many pasted columns.");
         }
         void Row()
         {
             Field();
             rows.Add(fields.ToArray());
             fields.Clear();
-            if (rows.Count > 100) throw new ArgumentException("Too many pasted rows.");
+            if (rows.Count > TableValidation.MaxRows) throw new ArgumentException("Too many pasted rows.");
         }
         for (int i = 0; i < text.Length; i++)
         {

@@ -193,7 +193,7 @@ public sealed class TableEditorView : Grid
             TextWrapping = TextWrapping.Wrap,
             AcceptsReturn = true,
             AcceptsTab = false,
-            MaxLength = 100_000,
+            MaxLength = TableValidation.MaxCellCharacters,
             VerticalScrollBarVisibility = ScrollBarVisibility.Hidden,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             Cursor = Cursors.IBeam,
@@ -360,7 +360,9 @@ public sealed class TableEditorView : Grid
         _pendingPasteStyles.Remove(editor);
         if (!_interactive) { e.CancelCommand(); return; }
         if (e.DataObject.GetData(DataFormats.UnicodeText) is not string text) return;
-        if (text.Length > 100_000 || TableValidation.CharacterCount(_model) - editor.SelectionLength + text.Length > 1_000_000)
+        if (text.Length > TableValidation.MaxCellCharacters ||
+            TableValidation.CharacterCount(_model) - editor.SelectionLength + text.Length >
+                TableValidation.MaxTableCharacters)
         {
             e.CancelCommand();
             Notice?.Invoke("The pasted text exceeds the table editing limit. Nothing was pasted.");

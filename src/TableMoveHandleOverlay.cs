@@ -86,8 +86,8 @@ public sealed class TableMoveHandleOverlay : Canvas
         _handle = new Border
         {
             Name = "TableMoveGrip",
-            Width = 110,
-            Height = 32,
+            Width = TableMoveHandleLayout.Width,
+            Height = TableMoveHandleLayout.Height,
             Background = _normal,
             BorderBrush = new SolidColorBrush(Color.FromRgb(36, 120, 246)),
             BorderThickness = new Thickness(1.5),
@@ -224,7 +224,7 @@ public sealed class TableMoveHandleOverlay : Canvas
                 _handle.Width = placed.Width;
                 _handle.Height = placed.Height;
                 // Below 110 px wide the text is collapsed and only the arrow icon stays.
-                _label.Visibility = placed.Width >= 110 ? Visibility.Visible : Visibility.Collapsed;
+                _label.Visibility = placed.Width >= TableMoveHandleLayout.Width ? Visibility.Visible : Visibility.Collapsed;
             }
             _handle.Visibility = Visibility.Visible;
         }
