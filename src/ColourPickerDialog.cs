@@ -95,7 +95,8 @@ public sealed class ColourPickerDialog : Window
         // 96 are kept.
         var document = (documentColours ?? [])
             .Where(c => DocumentColourService.TryNormalize(c, out _))
-            .Select(DocumentColourService.Normalize).Distinct().Take(96).ToArray();
+            .Select(DocumentColourService.Normalize).Distinct()
+            .Take(ColourPaletteStore.MaxPaletteColours).ToArray();
         var palettes = paletteStore ?? new ColourPaletteStore();
         saved = new ColourPaletteSnapshot([], []);
         var paletteMessage = new TextBlock
@@ -213,7 +214,7 @@ public sealed class ColourPickerDialog : Window
         library.Children.Add(paletteList);
         namedSwatches = new ContentControl();
         library.Children.Add(namedSwatches);
-        name = new TextBox { MaxLength = 48, Margin = new Thickness(0, 5, 0, 5) };
+        name = new TextBox { MaxLength = ColourPaletteStore.MaxNameLength, Margin = new Thickness(0, 5, 0, 5) };
         AutomationProperties.SetName(name, "Palette name");
         library.Children.Add(new TextBlock { Text = "Palette name (new or existing)", FontSize = 12 });
         library.Children.Add(name);
