@@ -79,8 +79,8 @@ internal static partial class DirectPrintService
             cancellation.ThrowIfCancellationRequested();
             JobPage page = pages[i];
             PrintPlan plan = page.Plan ?? PlanFor(queue, ticket, page.WidthMm, page.HeightMm, mode);
-            double inches = page.WidthMm / 25.4 * (page.HeightMm / 25.4);
-            double dpi = Math.Min(renderDpi, Math.Sqrt(MaxPagePixels / Math.Max(inches, 0.01)));
+            double areaSquareInches = page.WidthMm / 25.4 * (page.HeightMm / 25.4);
+            double dpi = Math.Min(renderDpi, Math.Sqrt(MaxPagePixels / Math.Max(areaSquareInches, 0.01)));
             minimumDpi = Math.Min(minimumDpi, dpi);
             BitmapSource bitmap = page.Render(dpi);
             bool corner = plan.EffectiveMode == PrintMediaMode.MatchDocumentSize;

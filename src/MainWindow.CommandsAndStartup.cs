@@ -180,12 +180,12 @@ public partial class MainWindow : Window
             // millimetres to DIPs. It is tested against the obstacle bounds that TextWrapGeometry
             // returns for that text.
             var frame = new Rect(0, 0, Units.MmToDip(text.Model.WidthMm), Units.MmToDip(text.Model.HeightMm));
-            bool currentlyIntersects = TextWrapGeometry.Obstacles(text.Model, candidates)
+            bool intersectsAfterChange = TextWrapGeometry.Obstacles(text.Model, candidates)
                 .Any(o => o.Bounds.IntersectsWith(frame));
             // If the new wrap model would overlap a text frame that reports a custom-layout
             // reason, the whole command stops here, before any model changes, and shows that
             // reason.
-            if (currentlyIntersects && text.CustomTextLayoutUnsupportedReason is { } customTextLock)
+            if (intersectsAfterChange && text.CustomTextLayoutUnsupportedReason is { } customTextLock)
             {
                 // Reject a change that would create a wrap collision with this text frame.
                 StatusText.Text = customTextLock;
@@ -193,10 +193,10 @@ public partial class MainWindow : Window
             }
             // A frame needs reflow if an obstacle overlaps it under either the new or the old wrap
             // model. Frames clear of obstacles in both are skipped.
-            bool previouslyIntersected = currentlyIntersects
+            bool needsReflow = intersectsAfterChange
                 || TextWrapGeometry.Obstacles(text.Model, previousModels)
                     .Any(o => o.Bounds.IntersectsWith(frame));
-            if (!previouslyIntersected) { continue; }
+            if (!needsReflow) { continue; }
             // A view counts as the live owner only when the map entry for its id is this exact
             // object. Any other text on the canvas is treated as master content when the current
             // page's master page holds a text item with that id.

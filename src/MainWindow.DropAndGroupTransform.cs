@@ -585,19 +585,19 @@ public partial class MainWindow : Window
         {
             double sourceWidth = Math.Max(0.001, _groupResizeStartBoundsMm.Width);
             double sourceHeight = Math.Max(0.001, _groupResizeStartBoundsMm.Height);
-            double oppositeX = moveLeft ? _groupResizeStartBoundsMm.Left : _groupResizeStartBoundsMm.Right;
-            double oppositeY = moveTop ? _groupResizeStartBoundsMm.Top : _groupResizeStartBoundsMm.Bottom;
+            double draggedStartX = moveLeft ? _groupResizeStartBoundsMm.Left : _groupResizeStartBoundsMm.Right;
+            double draggedStartY = moveTop ? _groupResizeStartBoundsMm.Top : _groupResizeStartBoundsMm.Bottom;
             double anchorX = moveLeft ? _groupResizeStartBoundsMm.Right : _groupResizeStartBoundsMm.Left;
             double anchorY = moveTop ? _groupResizeStartBoundsMm.Bottom : _groupResizeStartBoundsMm.Top;
-            // oppositeX and oppositeY hold the dragged corner's start position, and anchorX and
-            // anchorY hold the fixed corner. Projecting the pointer onto that diagonal gives one
-            // scale factor. For start bounds at left 10, top 20, 100 × 50, a BottomRight drag of
-            // dx 20, dy 0 gives (120·100 + 50·50) / 12500 = 1.16, so the bounds become 116 × 58
-            // with the top-left corner fixed.
-            double sourceAnchorX = oppositeX - anchorX;
-            double sourceAnchorY = oppositeY - anchorY;
-            double draggedX = oppositeX + dx;
-            double draggedY = oppositeY + dy;
+            // The dragged corner starts diagonally opposite the fixed anchor corner. Projecting
+            // the pointer onto that diagonal gives one scale factor. For start bounds at left 10,
+            // top 20, 100 × 50, a BottomRight drag of dx 20, dy 0 gives
+            // (120·100 + 50·50) / 12500 = 1.16, so the bounds become 116 × 58 with the top-left
+            // corner fixed.
+            double sourceAnchorX = draggedStartX - anchorX;
+            double sourceAnchorY = draggedStartY - anchorY;
+            double draggedX = draggedStartX + dx;
+            double draggedY = draggedStartY + dy;
             double draggedAnchorX = draggedX - anchorX;
             double draggedAnchorY = draggedY - anchorY;
             double sourceLengthSquared = sourceAnchorX * sourceAnchorX + sourceAnchorY * sourceAnchorY;

@@ -292,9 +292,9 @@ public partial class MainWindow
         // enumerates first is removed, so 64 entries plus one new name still leaves 64.
         if (!_settings.PrinterProfiles.ContainsKey(profile.PrinterFullName) &&
             _settings.PrinterProfiles.Count >= 64 &&
-            _settings.PrinterProfiles.Keys.FirstOrDefault() is { } second &&
-            !string.IsNullOrWhiteSpace(second))
-            _settings.PrinterProfiles.Remove(second);
+            _settings.PrinterProfiles.Keys.FirstOrDefault() is { } evictedKey &&
+            !string.IsNullOrWhiteSpace(evictedKey))
+            _settings.PrinterProfiles.Remove(evictedKey);
         _settings.PrinterProfiles[profile.PrinterFullName] = new SavedPrinterProfileSettings
         {
             PrintTicketBase64 = profile.PrintTicketBase64,
@@ -365,7 +365,7 @@ public partial class MainWindow
             activeMode);
     }
 
-    private bool WriteActivePrintProfile(PrintProfile profile, bool load = true)
+    private bool WriteActivePrintProfile(PrintProfile profile, bool recordHistory = true)
     {
         // Normalises the profile before it is stored anywhere, using the same limits as
         // PrintProfileFromSaved.
@@ -397,9 +397,9 @@ public partial class MainWindow
             settings.PrintOffsetYmm = profile.OffsetYmm;
             settings.PrintCopies = profile.Copies;
             settings.PrintMediaMode = profile.MediaMode;
-            // With load set, the change becomes an undo history entry; otherwise the
+            // With recordHistory set, the change becomes an undo history entry; otherwise the
             // document is only marked modified and the title and save state are refreshed.
-            if (load)
+            if (recordHistory)
                 RecordHistory();
             else
             {

@@ -516,7 +516,7 @@ public partial class MainWindow
         if (profile.MediaMode != mode)
         {
             profile.MediaMode = mode;
-            WriteActivePrintProfile(profile, load: true);
+            WriteActivePrintProfile(profile, recordHistory: true);
         }
 
         UpdateBackstageMediaModeText(mode);
@@ -999,7 +999,7 @@ public partial class MainWindow
                 current.MediaMode);
         }
 
-        WriteActivePrintProfile(next, load: true);
+        WriteActivePrintProfile(next, recordHistory: true);
         UpdatePrinterInfo();
     }
 }

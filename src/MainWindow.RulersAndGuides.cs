@@ -65,8 +65,8 @@ namespace CaldeVio;
             if (!_document.ShowRulers || e.ChangedButton != MouseButton.Left) return;
             try
             {
-                var screen = TopRulerCanvas.TranslatePoint(e.GetPosition(TopRulerCanvas), DesignCanvas);
-                BeginGuideDrag(GuideOrientation.Vertical, null, true, screen.X);
+                var canvasPoint = TopRulerCanvas.TranslatePoint(e.GetPosition(TopRulerCanvas), DesignCanvas);
+                BeginGuideDrag(GuideOrientation.Vertical, null, true, canvasPoint.X);
                 e.Handled = true;
             }
             catch (Exception ex) { ErrorLogger.Log("Top ruler guide", ex); CancelGuideDrag("The guide could not be started from the ruler."); }
@@ -80,8 +80,8 @@ namespace CaldeVio;
             if (!_document.ShowRulers || e.ChangedButton != MouseButton.Left) return;
             try
             {
-                var screen = LeftRulerCanvas.TranslatePoint(e.GetPosition(LeftRulerCanvas), DesignCanvas);
-                BeginGuideDrag(GuideOrientation.Horizontal, null, true, screen.Y);
+                var canvasPoint = LeftRulerCanvas.TranslatePoint(e.GetPosition(LeftRulerCanvas), DesignCanvas);
+                BeginGuideDrag(GuideOrientation.Horizontal, null, true, canvasPoint.Y);
                 e.Handled = true;
             }
             catch (Exception ex) { ErrorLogger.Log("Left ruler guide", ex); CancelGuideDrag("The guide could not be started from the ruler."); }
@@ -197,8 +197,8 @@ namespace CaldeVio;
         private void UpdateGuideDragPreview()
         {
             if (!_guideDragActive || _guideDragPreviewLine is null) return;
-            var screenPoint = Mouse.GetPosition(DesignCanvas);
-            var rawDocumentValue = _guideDragOrientation == GuideOrientation.Vertical ? screenPoint.X : screenPoint.Y;
+            var canvasPoint = Mouse.GetPosition(DesignCanvas);
+            var rawDocumentValue = _guideDragOrientation == GuideOrientation.Vertical ? canvasPoint.X : canvasPoint.Y;
             var positionDip = rawDocumentValue - _guideDragPointerOffsetDip;
             _guideDragPendingPositionMm = Units.DipToMm(positionDip);
             if (_guideDragOrientation == GuideOrientation.Vertical)
