@@ -49,9 +49,9 @@ public partial class MainWindow : Window
         window.Closed += (_, _) => _publisherBatches.Remove(window);
         window.OpenFileRequested += path =>
         {
-            // PDF outputs go to OpenStudioWebsite, and any other output file opens in a new
+            // PDF outputs go to OpenOutputFile, and any other output file opens in a new
             // document window.
-            if (Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase)) OpenStudioWebsite(path);
+            if (Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase)) OpenOutputFile(path);
             else ((App)Application.Current).OpenDocumentWindow(path, false);
         };
         window.OpenFolderRequested += OpenFolderInExplorer;

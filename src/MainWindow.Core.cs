@@ -33,7 +33,7 @@ public partial class MainWindow
     private const string ObjectClipboardFormat = "CaldeVio.DesignObjects";
 
     /// <summary>Printers that write a file (PDF, XPS, OneNote, fax) instead of paper.</summary>
-    private static bool IsVirtualPrinterName(string? name) => IsPdfPrinterIdentity(name);
+    private static bool IsVirtualPrinterName(string? name) => IsVirtualPrinterIdentity(name);
 
     /// <summary>Batch Print: sends one document's composed pages to the profile's printer as one job.</summary>
     private static class RawPrinterService
@@ -144,7 +144,7 @@ public partial class MainWindow
     private string GetPublisherInitialFolder() => GetInitialFolder();
 
     private static void OpenFolderInExplorer(string folder) => OpenWithShell(folder);
-    private static void OpenStudioWebsite(string target) => OpenWithShell(target);
+    private static void OpenOutputFile(string target) => OpenWithShell(target);
 
     /// <summary>Hands a folder, file or address to Windows' default handler.</summary>
     private static void OpenWithShell(string target)

@@ -153,7 +153,7 @@ public partial class MainWindow : Window
         public double FontSizePt { get; init; } = FontSizePt; public double Rotation { get; init; } = Rotation; public double TextMinimumHeightMm { get; init; } = TextMinimumHeightMm;
     }
 
-    internal static bool IsPdfPrinterIdentity(string? value)
+    internal static bool IsVirtualPrinterIdentity(string? value)
     {
         if (string.IsNullOrWhiteSpace(value))
             return false;

@@ -107,7 +107,8 @@ internal static class PrinterStatusWorker
             if (queue is null)
                 return new(LivePrinterState.NoPrinter, "Printer not found", "#B3261E", "#D93025", $"Windows has no printer named {printerName}.");
             queue.Refresh();
-            if (MainWindow.IsPdfPrinterIdentity(queue.Name) || MainWindow.IsPdfPrinterIdentity(queue.QueuePort?.Name))
+            if (MainWindow.IsVirtualPrinterIdentity(queue.Name) ||
+                MainWindow.IsVirtualPrinterIdentity(queue.QueuePort?.Name))
                 return new(LivePrinterState.FileOutput, "Saves to a file", "#5F6368", "#9AA0A6", "This printer writes a file instead of paper.");
             if (queue.IsOffline || queue.IsNotAvailable || queue.IsInError || queue.IsPaperJammed || queue.IsOutOfPaper || queue.IsDoorOpened || queue.NeedUserIntervention)
                 return new(LivePrinterState.Error, "Printer needs attention", "#B3261E", "#D93025", $"Windows reports: {queue.QueueStatus}.");
