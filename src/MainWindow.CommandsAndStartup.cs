@@ -303,8 +303,8 @@ public partial class MainWindow : Window
 
         if (target is null)
         {
-            // A new effect is centred and added to the current page. The existing selection is not
-            // replaced here.
+            // A new effect is centred and added to the current page, and it replaces the existing
+            // selection.
             CentreModel(result);
             AddModelToPage(result, true);
             RecordHistory();
