@@ -111,7 +111,7 @@ public partial class MainWindow
     /// ComboBoxItem, so both picking and typing reach Units.TryNumber.
     /// </summary>
     private static string ComboValue(System.Windows.Controls.ComboBox combo)
-        => (((System.Windows.Controls.Primitives.Selector)combo).SelectedItem as ComboBoxItem)?.Content?.ToString() ?? combo.Text;
+        => (combo.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? combo.Text;
 
     private void LineSpacingCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) => ApplyLineSpacingFromControl();
 

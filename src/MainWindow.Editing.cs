@@ -55,8 +55,7 @@ public partial class MainWindow
         // controls every child added through SubItem.
         MenuItem CommandGroup(string header)
         {
-            var root = new MenuItem { Header = header, Padding = new Thickness(10,6,18,6) };
-            return root;
+            return new MenuItem { Header = header, Padding = new Thickness(10,6,18,6) };
         }
         MenuItem SubItem(MenuItem parent, string header, RoutedEventHandler handler)
         {

@@ -300,8 +300,7 @@ namespace CaldeVio
             canvas.Arrange(new Rect(0, 0, pageW, pageH));
             canvas.UpdateLayout();
 
-            double accurateScale;
-            GetSafeRenderMetrics(pageW, pageH, dpi, out accurateScale, out int pxW, out int pxH, out double effectiveDpi);
+            GetSafeRenderMetrics(pageW, pageH, dpi, out _, out int pxW, out int pxH, out double effectiveDpi);
 
             var bmp = RenderCanvasViaVisualBrush(canvas, pageW, pageH, pxW, pxH, effectiveDpi);
 
