@@ -172,7 +172,7 @@ public partial class MainWindow
     {
         PrintProfile profile = ReadActivePrintProfile();
         int copies = Int32.TryParse(PrintCopiesBox.Text, out int parsed)
-            ? Math.Clamp(parsed, 1, 999) : profile.Copies;
+            ? Math.Clamp(parsed, 1, PrintJobSequence.MaxCopies) : profile.Copies;
         PrintCopiesBox.Text = copies.ToString();
         if (copies != profile.Copies)
         {

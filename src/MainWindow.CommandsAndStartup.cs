@@ -492,7 +492,7 @@ public partial class MainWindow : Window
         PrintOffsetYBox.Text = _settings.PrintOffsetYmm.ToString("0.##");
         // The copy count is kept within 1–999. For example, a stored 0 shows as 1 and 5000 shows
         // as 999.
-        PrintCopiesBox.Text = Math.Clamp(_settings.PrintCopies, 1, 999).ToString();
+        PrintCopiesBox.Text = Math.Clamp(_settings.PrintCopies, 1, PrintJobSequence.MaxCopies).ToString();
         ClipboardRescueMenuItem.IsChecked = _settings.ClipboardRescueEnabled;
         PubImportStatusText.Text = "Publisher import availability will be checked after JalveLor opens…";
 

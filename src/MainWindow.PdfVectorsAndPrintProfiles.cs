@@ -251,7 +251,7 @@ public partial class MainWindow
                 _settings.RawDevModeBase64,
                 _settings.PrintOffsetXmm,
                 _settings.PrintOffsetYmm,
-                Math.Clamp(_settings.PrintCopies, 1, 999),
+                Math.Clamp(_settings.PrintCopies, 1, PrintJobSequence.MaxCopies),
                 Enum.IsDefined(_settings.PrintMediaMode) ? _settings.PrintMediaMode : PrintMediaMode.AutomaticPaper);
     }
 
@@ -265,7 +265,7 @@ public partial class MainWindow
         saved.RawDevModeBase64,
         Math.Clamp(double.IsFinite(saved.PrintOffsetXmm) ? saved.PrintOffsetXmm : 0d, -50, 50),
         Math.Clamp(double.IsFinite(saved.PrintOffsetYmm) ? saved.PrintOffsetYmm : 0d, -50, 50),
-        Math.Clamp(saved.PrintCopies, 1, 999),
+        Math.Clamp(saved.PrintCopies, 1, PrintJobSequence.MaxCopies),
         Enum.IsDefined(saved.PrintMediaMode) ? saved.PrintMediaMode : PrintMediaMode.AutomaticPaper);
 
     /// <summary>
@@ -351,7 +351,7 @@ public partial class MainWindow
                 settings.RawDevModeBase64,
                 settings.PrintOffsetXmm,
                 settings.PrintOffsetYmm,
-                Math.Clamp(settings.PrintCopies, 1, 999),
+                Math.Clamp(settings.PrintCopies, 1, PrintJobSequence.MaxCopies),
                 mode);
         }
         var activeMode = Enum.IsDefined(_settings.PrintMediaMode) ? _settings.PrintMediaMode : PrintMediaMode.AutomaticPaper;
@@ -361,7 +361,7 @@ public partial class MainWindow
             _settings.RawDevModeBase64,
             _settings.PrintOffsetXmm,
             _settings.PrintOffsetYmm,
-            Math.Clamp(_settings.PrintCopies, 1, 999),
+            Math.Clamp(_settings.PrintCopies, 1, PrintJobSequence.MaxCopies),
             activeMode);
     }
 
@@ -373,7 +373,7 @@ public partial class MainWindow
         {
             OffsetXmm = Math.Clamp(double.IsFinite(profile.OffsetXmm) ? profile.OffsetXmm : 0, -50, 50),
             OffsetYmm = Math.Clamp(double.IsFinite(profile.OffsetYmm) ? profile.OffsetYmm : 0, -50, 50),
-            Copies = Math.Clamp(profile.Copies, 1, 999),
+            Copies = Math.Clamp(profile.Copies, 1, PrintJobSequence.MaxCopies),
             MediaMode = Enum.IsDefined(profile.MediaMode) ? profile.MediaMode : PrintMediaMode.AutomaticPaper
         };
         // The error is cleared first so it only reflects this call, and the session copy is
@@ -470,7 +470,7 @@ public partial class MainWindow
                 RawDevModeBase64 = _settings.RawDevModeBase64,
                 PrintOffsetXmm = _settings.PrintOffsetXmm,
                 PrintOffsetYmm = _settings.PrintOffsetYmm,
-                PrintCopies = Math.Clamp(_settings.PrintCopies, 1, 999),
+                PrintCopies = Math.Clamp(_settings.PrintCopies, 1, PrintJobSequence.MaxCopies),
                 PrintMediaMode = Enum.IsDefined(_settings.PrintMediaMode) ? _settings.PrintMediaMode : PrintMediaMode.AutomaticPaper
             };
         }

@@ -430,7 +430,8 @@ public partial class MainWindow
         }
         // Copies that fail to parse fall back to 1, and others are clamped to 1–999, so 0 becomes
         // 1 and 5000 becomes 999.
-        int copies = int.TryParse(BackstageCopiesBox.Text, out int parsedCopies) ? Math.Clamp(parsedCopies, 1, 999) : 1;
+        int copies = int.TryParse(BackstageCopiesBox.Text, out int parsedCopies)
+            ? Math.Clamp(parsedCopies, 1, PrintJobSequence.MaxCopies) : 1;
         var current = ReadActivePrintProfile();
         // Offsets are limited to ±50 mm. The media mode comes from the combo box index.
         var updated = current with
@@ -576,7 +577,8 @@ public partial class MainWindow
         var current = ReadActivePrintProfile();
         // Unlike the backstage save, copies that fail to parse keep the stored value rather than
         // resetting to 1. The media mode is left as it is.
-        int copies = int.TryParse(PrintCopiesBox.Text, out int parsedCopies) ? Math.Clamp(parsedCopies, 1, 999) : current.Copies;
+        int copies = int.TryParse(PrintCopiesBox.Text, out int parsedCopies)
+            ? Math.Clamp(parsedCopies, 1, PrintJobSequence.MaxCopies) : current.Copies;
         var updated = current with
         {
             OffsetXmm = Math.Clamp(offsetX, -50, 50),

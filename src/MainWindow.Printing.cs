@@ -995,7 +995,7 @@ public partial class MainWindow
                 null,
                 0,
                 0,
-                Math.Clamp(current.Copies, 1, 999),
+                Math.Clamp(current.Copies, 1, PrintJobSequence.MaxCopies),
                 current.MediaMode);
         }
 
