@@ -113,7 +113,7 @@ internal sealed partial class IndexedTrackedTextLine
         // from the original ranges through StyleAt.
         var source = new StyledSource(text, styles, pixelsPerDip);
         var paragraph = new ParagraphProperties(source.DefaultProperties, paragraphDirection, lineHeightDip);
-        var path = new DrawingGroup();
+        var nativeDrawing = new DrawingGroup();
         // Ideal mode keeps glyph advances in device-independent units, which the tracked advance
         // arithmetic below relies on.
         using var formatter = TextFormatter.Create(TextFormattingMode.Ideal);
@@ -126,13 +126,13 @@ internal sealed partial class IndexedTrackedTextLine
         if (!measureOnly)
         {
             // Disposing the context at the end of this block closes it and commits the drawn line
-            // into path; measureOnly skips drawing entirely.
-            using var context = path.Open();
+            // into nativeDrawing; measureOnly skips drawing entirely.
+            using var context = nativeDrawing.Open();
             line.Draw(context, new Point(0, 0), InvertAxes.None);
         }
 
         var indexed = line.GetIndexedGlyphRuns()!.ToList();
-        var pending = new List<(IndexedGlyphRun Indexed, GlyphRun Run, double[] Advances, double SourceX, double SourceWidth)>();
+        var pending = new List<(IndexedGlyphRun Indexed, GlyphRun Run, double[] Advances, double SourceX, double AddedWidth)>();
         var sourceUnits = StringInfo.ParseCombiningCharacters(text);
 
         // Decides whether one glyph takes part in legacy kerning by mapping it back to a source
@@ -141,7 +141,7 @@ internal sealed partial class IndexedTrackedTextLine
         // index is used, and a glyph no character points at is excluded; without one, glyph and
         // character indices are treated as equal, capped at the run's last character.
         bool UsesSourceKerning(
-            (IndexedGlyphRun Indexed, GlyphRun Run, double[] Advances, double SourceX, double SourceWidth) entry,
+            (IndexedGlyphRun Indexed, GlyphRun Run, double[] Advances, double SourceX, double AddedWidth) entry,
             int glyph)
         {
             var glyphRun = entry.Run;
@@ -264,13 +264,11 @@ internal sealed partial class IndexedTrackedTextLine
             for (var i = 0; i < advances.Length; i++)
                 advances[i] = Math.Max(0, advances[i] + sourceAdjustments[i]);
             var naturalWidth = placedRun.AdvanceWidths.Sum();
-            // Despite the field name, this holds only the width added to the run, not its full
-            // tracked width, which is what the later shifts need.
-            var trackedWidth = advances.Sum() - naturalWidth;
+            var addedWidth = advances.Sum() - naturalWidth;
             // Odd bidi levels put the origin at the run's right edge, so subtracting the natural
             // width gives the left edge used for visual ordering.
             var startX = placedRun.BaselineOrigin.X - ((placedRun.BidiLevel & 1) != 0 ? naturalWidth : 0);
-            pending.Add((indexedRun, placedRun, advances, startX, trackedWidth));
+            pending.Add((indexedRun, placedRun, advances, startX, addedWidth));
         }
 
         // First pass kerns adjacent glyphs within each run, in glyph order.
@@ -300,20 +298,20 @@ internal sealed partial class IndexedTrackedTextLine
         for (var index = 0; index < pending.Count; index++)
         {
             var p = pending[index];
-            var sourceDrawn = p.Advances.Sum() - p.Run.AdvanceWidths.Sum();
-            pending[index] = (p.Indexed, p.Run, p.Advances, p.SourceX, sourceDrawn);
+            var addedWidth = p.Advances.Sum() - p.Run.AdvanceWidths.Sum();
+            pending[index] = (p.Indexed, p.Run, p.Advances, p.SourceX, addedWidth);
         }
-        // Measuring returns the same widths and metrics as a full layout, but with the empty path
-        // as both drawings and no runs or carets.
+        // Measuring returns the same widths and metrics as a full layout, but with the empty
+        // nativeDrawing as both drawings and no runs or carets.
         if (measureOnly)
         {
             return new IndexedTrackedTextLine(
-                path,
-                path,
+                nativeDrawing,
+                nativeDrawing,
                 [],
                 [],
                 Math.Max(0, line.WidthIncludingTrailingWhitespace
-                    + pending.OrderBy(p => p.SourceX).ThenBy(p => p.Indexed.TextSourceCharacterIndex).Sum(p => p.SourceWidth)),
+                    + pending.OrderBy(p => p.SourceX).ThenBy(p => p.Indexed.TextSourceCharacterIndex).Sum(p => p.AddedWidth)),
                 line.WidthIncludingTrailingWhitespace,
                 line.Height,
                 line.TextHeight,
@@ -322,7 +320,7 @@ internal sealed partial class IndexedTrackedTextLine
         }
         var trackedRuns = new List<IndexedTrackedGlyphRun>();
         // Running total of added width from all runs visually to the left of the current one.
-        var absentVisualWidth = 0.0;
+        var addedWidthToLeft = 0.0;
         foreach (var item in pending.OrderBy(p => p.SourceX).ThenBy(p => p.Indexed.TextSourceCharacterIndex))
         {
             var placed = item.Run;
@@ -330,20 +328,20 @@ internal sealed partial class IndexedTrackedTextLine
             // Each run moves right by the growth of the runs before it. A right-to-left run also
             // moves by its own growth, since its glyphs extend leftwards from the origin and its
             // left edge must stay at the shifted position.
-            intended.X = intended.X + (absentVisualWidth +
-                ((placed.BidiLevel & 1) != 0 ? item.SourceWidth : 0));
-            var nativeRun = CopyAt(placed, intended, item.Advances);
+            intended.X = intended.X + (addedWidthToLeft +
+                ((placed.BidiLevel & 1) != 0 ? item.AddedWidth : 0));
+            var trackedRun = CopyAt(placed, intended, item.Advances);
             trackedRuns.Add(new IndexedTrackedGlyphRun(
                 item.Indexed.TextSourceCharacterIndex,
                 item.Indexed.TextSourceLength,
                 placed,
-                nativeRun,
+                trackedRun,
                 item.SourceX,
-                item.SourceX + absentVisualWidth,
-                item.SourceWidth));
+                item.SourceX + addedWidthToLeft,
+                item.AddedWidth));
             // Added after the run is built, so a run is never shifted by its own growth through
             // this total.
-            absentVisualWidth += item.SourceWidth;
+            addedWidthToLeft += item.AddedWidth;
         }
         var baseline = line.Baseline;
         // Whitespace-only text skips the metric baseline and keeps the formatter's baseline.
@@ -406,7 +404,7 @@ internal sealed partial class IndexedTrackedTextLine
         var drawing = trackedRuns.All(r => r.Run.BaselineOrigin == r.NativeRun.BaselineOrigin
                 && r.Run.AdvanceWidths.Zip(r.NativeRun.AdvanceWidths).All(a => Math.Abs(a.First - a.Second) < 1e-7))
             && justificationDip == 0
-            ? path
+            ? nativeDrawing
             : BuildTrackedDrawing(trackedRuns, source.VisualStyles);
         // Outline conversion is attempted only when every style carries a source kerning policy;
         // if conversion fails, the drawing chosen above is kept.
@@ -417,10 +415,10 @@ internal sealed partial class IndexedTrackedTextLine
         }
         return new IndexedTrackedTextLine(
             drawing,
-            path,
+            nativeDrawing,
             trackedRuns,
             carets,
-            Math.Max(0, line.WidthIncludingTrailingWhitespace + absentVisualWidth),
+            Math.Max(0, line.WidthIncludingTrailingWhitespace + addedWidthToLeft),
             line.WidthIncludingTrailingWhitespace,
             line.Height,
             line.TextHeight,
@@ -615,16 +613,16 @@ internal sealed partial class IndexedTrackedTextLine
                     var bidiReversed = (item.Run.BidiLevel & 1) != 0;
                     var clippedLeft = left;
                     var clippedRight = right;
-                    const double nativeLaunchSegmentOverhang = 100000;
+                    const double outerEdgeClipOverhang = 100000;
                     // In a right-to-left run the run's end is drawn at the left edge, so the side
                     // that gets the overhang swaps with the bidi level.
                     if ((!bidiReversed && start == 0) || (bidiReversed && end == item.SourceLength))
-                        clippedLeft -= nativeLaunchSegmentOverhang;
+                        clippedLeft -= outerEdgeClipOverhang;
                     if ((!bidiReversed && end == item.SourceLength) || (bidiReversed && start == 0))
-                        clippedRight += nativeLaunchSegmentOverhang;
+                        clippedRight += outerEdgeClipOverhang;
                     part.ClipGeometry = new RectangleGeometry(
-                        new Rect(clippedLeft, -nativeLaunchSegmentOverhang,
-                            Math.Max(0, clippedRight - clippedLeft), nativeLaunchSegmentOverhang * 2));
+                        new Rect(clippedLeft, -outerEdgeClipOverhang,
+                            Math.Max(0, clippedRight - clippedLeft), outerEdgeClipOverhang * 2));
                 }
                 part.Children.Add(new GlyphRunDrawing(style.Foreground, item.Run));
 
@@ -698,11 +696,11 @@ internal sealed partial class IndexedTrackedTextLine
         public IReadOnlyList<IndexedTextStyleRange> VisualStyles => _visualStyles;
 
         public RunProperties DefaultProperties => _visualProperties[0];
-        public StyledSource(string text, IReadOnlyList<IndexedTextStyleRange> styles, double dpi)
+        public StyledSource(string text, IReadOnlyList<IndexedTextStyleRange> styles, double pixelsPerDip)
         {
             _text = text;
             _styles = styles;
-            PixelsPerDip = dpi;
+            PixelsPerDip = pixelsPerDip;
             var visual = new List<IndexedTextStyleRange>();
             foreach (var style in styles)
             {
@@ -714,7 +712,7 @@ internal sealed partial class IndexedTrackedTextLine
                     visual.Add(style);
             }
             _visualStyles = visual;
-            _visualProperties = _visualStyles.Select(s => new RunProperties(s, dpi)).ToArray();
+            _visualProperties = _visualStyles.Select(s => new RunProperties(s, pixelsPerDip)).ToArray();
         }
 
         /// <summary>
@@ -820,14 +818,14 @@ internal sealed partial class IndexedTrackedTextLine
         private readonly IndexedTextStyleRange _style;
         private readonly TextRunTypographyProperties? _typography;
         private readonly TextDecorationCollection _decorations = [];
-        public RunProperties(IndexedTextStyleRange style, double dpi)
+        public RunProperties(IndexedTextStyleRange style, double pixelsPerDip)
         {
             _style = style;
             // Styles without a source kerning policy leave typography at WPF's defaults; otherwise
             // the typography object is built with whether kerning is enabled for this font size.
             _typography = style.SourceKerning is null ? null
                 : new SourceKerningTypography(SourceKerningStorage.IsEnabled(style.SourceKerning, style.FontSizeDip));
-            PixelsPerDip = dpi;
+            PixelsPerDip = pixelsPerDip;
             if (style.Underline)
                 foreach (var decoration in System.Windows.TextDecorations.Underline)
                     _decorations.Add(decoration);
