@@ -281,9 +281,9 @@ public sealed partial class DesignerItem : ContentControl
             Point origin = PointToScreen(new Point(0, 0));
             System.Windows.Vector xAxis = PointToScreen(new Point(1, 0)) - origin;
             System.Windows.Vector yAxis = PointToScreen(new Point(0, 1)) - origin;
-            double area = yAxis.Length > 0
+            double xScale = yAxis.Length > 0
                 ? Math.Abs(System.Windows.Vector.CrossProduct(xAxis, yAxis)) / yAxis.Length : 0;
-            if (double.IsFinite(area) && area > .0001) return area;
+            if (double.IsFinite(xScale) && xScale > .0001) return xScale;
         }
         // Used when there is no presentation source, or when the mapped scale is not finite or is
         // near zero. The 0.01 floor keeps the later division finite.

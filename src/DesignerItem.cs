@@ -248,7 +248,7 @@ public sealed partial class DesignerItem : ContentControl
     {
         // Elements that ElementCatalog reports as built in get round stroke ends and other paths
         // get flat ones, while joins are always round.
-        bool rendersAsSvg = ElementCatalog.IsBuiltInElement(Model);
+        bool isBuiltInElement = ElementCatalog.IsBuiltInElement(Model);
         var path = new Path
         {
             Data = Geometry.Parse(geometryData),
@@ -257,8 +257,8 @@ public sealed partial class DesignerItem : ContentControl
             Stroke = Units.BrushFromHex(Model.StrokeColor, Brushes.Black),
             StrokeThickness = Units.PtToDip(Model.StrokeWidthPt),
             StrokeLineJoin = PenLineJoin.Round,
-            StrokeStartLineCap = rendersAsSvg ? PenLineCap.Round : PenLineCap.Flat,
-            StrokeEndLineCap = rendersAsSvg ? PenLineCap.Round : PenLineCap.Flat
+            StrokeStartLineCap = isBuiltInElement ? PenLineCap.Round : PenLineCap.Flat,
+            StrokeEndLineCap = isBuiltInElement ? PenLineCap.Round : PenLineCap.Flat
         };
         return path;
     }

@@ -31,11 +31,11 @@ internal static class TextFrameGeometry
         // Centre shift in the frame's own axes: with anchor 0 and width shrinking from 100 to 60
         // it is (0 - 0.5) * 40 = -20, so at angle 0 the centre moves 20 left and the left edge
         // stays put, while anchor 0.5 gives no shift.
-        var localAnchorX = (anchorX - 0.5) * (oldFrame.Width - width) * sx;
-        var localAnchorY = (anchorY - 0.5) * (oldFrame.Height - height) * sy;
+        var localCentreShiftX = (anchorX - 0.5) * (oldFrame.Width - width) * sx;
+        var localCentreShiftY = (anchorY - 0.5) * (oldFrame.Height - height) * sy;
         // The local shift is rotated into page axes and added to the old centre.
-        var centerX = oldFrame.Left + oldFrame.Width / 2 + localAnchorX * cos - localAnchorY * sin;
-        var centerY = oldFrame.Top + oldFrame.Height / 2 + localAnchorX * sin + localAnchorY * cos;
+        var centerX = oldFrame.Left + oldFrame.Width / 2 + localCentreShiftX * cos - localCentreShiftY * sin;
+        var centerY = oldFrame.Top + oldFrame.Height / 2 + localCentreShiftX * sin + localCentreShiftY * cos;
         return new(centerX - width / 2, centerY - height / 2, width, height);
     }
 }

@@ -410,10 +410,10 @@ internal sealed class TrackedTextPresenter : FrameworkElement
     /// </summary>
     internal bool HasWrapObstacles()
     {
-        var pageWidth = Math.Max(8, Units.MmToDip(_model.WidthMm));
-        var pageHeight = Math.Max(8, Units.MmToDip(_model.HeightMm));
+        var frameWidth = Math.Max(8, Units.MmToDip(_model.WidthMm));
+        var frameHeight = Math.Max(8, Units.MmToDip(_model.HeightMm));
         return TextWrapGeometry.Obstacles(_model, _pageItemsProvider())
-            .Any(x => x.Bounds.IntersectsWith(new Rect(0, 0, pageWidth, pageHeight)));
+            .Any(x => x.Bounds.IntersectsWith(new Rect(0, 0, frameWidth, frameHeight)));
     }
 
     /// <summary>
@@ -1096,7 +1096,7 @@ internal sealed class TrackedTextPresenter : FrameworkElement
     /// </summary>
     private (double Height, double Baseline) MetricsFor(List<GlyphItem> glyphs, ParagraphSpec paragraph)
     {
-        if (glyphs.Count == 0) { var marker = MakeFormatted("Ag", paragraph.MarkerStyle ?? DefaultStyle()); return (marker.Height, marker.Baseline); }
+        if (glyphs.Count == 0) { var sample = MakeFormatted("Ag", paragraph.MarkerStyle ?? DefaultStyle()); return (sample.Height, sample.Baseline); }
         var baseline = glyphs.Max(g => g.Baseline);
         var descent = glyphs.Max(g => Math.Max(0, g.Height - g.Baseline));
         return (Math.Max(1, baseline + descent), baseline);
@@ -1453,7 +1453,7 @@ internal sealed class TrackedTextPresenter : FrameworkElement
             var combining = StringInfo.ParseCombiningCharacters(characters);
             // Distinct, sorted cluster-map values are the first glyph index of each cluster.
             // Without a cluster map, each character is treated as its own one-glyph cluster.
-            var clusterMap = source.ClusterMap == null
+            var clusterStarts = source.ClusterMap == null
                 ? Enumerable.Range(0, advances.Length).ToArray()
                 : source.ClusterMap.Select(x => (int)x).Distinct().OrderBy(x => x).ToArray();
             for (var i = 0; i < combining.Length; i++)
@@ -1463,7 +1463,7 @@ internal sealed class TrackedTextPresenter : FrameworkElement
                 // The extra goes on the last glyph of the element's cluster. Example: cluster map
                 // 0, 0, 1, 3 gives starts 0, 1, 3; an element at character 2 maps to glyph 1, the
                 // next start is 3, so glyph 2 gets the extra.
-                var clusterIndex = clusterMap.FirstOrDefault(x => x > cluster, advances.Length) - 1;
+                var clusterIndex = clusterStarts.FirstOrDefault(x => x > cluster, advances.Length) - 1;
                 clusterIndex = Math.Clamp(clusterIndex, 0, advances.Length - 1);
                 // Tracking is skipped only on the final element of the final run when no further
                 // run follows on the line, so lines carry no trailing tracking.
@@ -1598,10 +1598,10 @@ internal sealed class TrackedTextPresenter : FrameworkElement
         }
         // Same DPI fallback as MakeFormatted, so indexed and plain measurements use the same
         // scale.
-        double ppi = 1;
-        try { ppi = VisualTreeHelper.GetDpi(this).PixelsPerDip; } catch { }
+        double pixelsPerDip = 1;
+        try { pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip; } catch { }
         return IndexedTrackedTextLine.Create(text, ranges,
-            paragraph.Paragraph?.FlowDirection ?? FlowDirection.LeftToRight, ppi, lineHeight,
+            paragraph.Paragraph?.FlowDirection ?? FlowDirection.LeftToRight, pixelsPerDip, lineHeight,
             justification, paragraph.Paragraph is { } sourceNaturalBox
                 && RichTextParagraphMetricStorage.UsesSourceNaturalLineBox(sourceNaturalBox),
             Publisher90DegreeTextOrigin.IsEligible(_model, paragraph.Paragraph, ranges, lineHeight),
