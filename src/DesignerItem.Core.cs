@@ -27,9 +27,6 @@ public sealed partial class DesignerItem : ContentControl
     private const int MaxTrackingClipboardChars = 12_000_000;
     private const string TrackingClipboardFormat = "CaldeVio.TextTracking";
 
-    /// <summary>Lets DesignerItem.6 name text items as ObjectType.Text.</summary>
-    private static class ObjectType { public const DesignObjectType Text = DesignObjectType.Text; }
-
     // Visual tree.
     private readonly Grid _root = new() { ClipToBounds = false };
     private FrameworkElement? _contentElement;

@@ -89,7 +89,7 @@ public sealed partial class DesignerItem : ContentControl
     private void ShowRotatedTextPointer(Point point, bool requireHoverState)
     {
         if (!NeedsRotatedTextPointer()
-            || Model.Type != ObjectType.Text
+            || Model.Type != DesignObjectType.Text
             || !_selected
             || Model.Locked
             || _suppressHandles || _cropEditing
@@ -131,7 +131,8 @@ public sealed partial class DesignerItem : ContentControl
             e.Handled = true;
             return;
         }
-        if (Model.Type != ObjectType.Text || !_selected || _suppressHandles || IsInsideThumb(e.OriginalSource as DependencyObject)) return;
+        if (Model.Type != DesignObjectType.Text || !_selected || _suppressHandles
+            || IsInsideThumb(e.OriginalSource as DependencyObject)) return;
         if (Model.Locked)
         {
             _rotatedTextPointerVisual.Hide();
@@ -156,7 +157,7 @@ public sealed partial class DesignerItem : ContentControl
     /// </summary>
     private void BuildTextMoveEdges()
     {
-        if (Model.Type != ObjectType.Text) return;
+        if (Model.Type != DesignObjectType.Text) return;
         for (int index = 0; index < 4; index++) // top, bottom, left, right
         {
             Rectangle edge = new()
@@ -319,7 +320,7 @@ public sealed partial class DesignerItem : ContentControl
         // Storing a selection needs an unlocked text frame in edit mode with an editor. If a range
         // is already stored, it is kept unchanged and only the focus-preservation flag is set
         // again.
-        if (Model.Type != ObjectType.Text || Model.Locked
+        if (Model.Type != DesignObjectType.Text || Model.Locked
             || !_editingText || TextEditor is null) return false;
         if (_pendingTextFormatting is not null)
         {
@@ -399,7 +400,7 @@ public sealed partial class DesignerItem : ContentControl
     {
         // Returns null outside text editing. A mixed RichTextBox selection returns a value that is
         // not a FontFamily, so the cast gives null; a TextBox has one family for all of its text.
-        if (!_editingText || Model.Type != ObjectType.Text) return null;
+        if (!_editingText || Model.Type != DesignObjectType.Text) return null;
         if (_richTextBox is not null)
         {
             var family = _richTextBox.Selection
@@ -413,7 +414,7 @@ public sealed partial class DesignerItem : ContentControl
     {
         // Editor sizes are in DIPs and are returned in points; a mixed RichTextBox selection, or a
         // zero or non-finite size, gives null.
-        if (!_editingText || Model.Type != ObjectType.Text) return null;
+        if (!_editingText || Model.Type != DesignObjectType.Text) return null;
         if (_richTextBox is not null)
         {
             var value = _richTextBox.Selection
