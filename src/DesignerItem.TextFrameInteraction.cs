@@ -709,7 +709,7 @@ public sealed partial class DesignerItem : ContentControl
         {
             if (generation != _letterSpacingVisualGeneration || _richTextBox is null) return;
             _applyingLetterSpacingVisuals = true;
-            try { ApplyLetterSpacingVisuals(_richTextBox, Model.LetterSpacingPt); }
+            try { ClearTextEffects(_richTextBox, Model.LetterSpacingPt); }
             finally { _applyingLetterSpacingVisuals = false; }
         });
     }
@@ -718,7 +718,7 @@ public sealed partial class DesignerItem : ContentControl
     /// Assigns an empty collection only to paragraphs and runs that have effects; those without any
     /// are left untouched.
     /// </summary>
-    private static void ApplyLetterSpacingVisuals(RichTextBox rich, double points)
+    private static void ClearTextEffects(RichTextBox rich, double points)
     {
         // Clear any text effects left on paragraphs and runs.
         foreach (Block block in rich.Document.Blocks)
