@@ -249,7 +249,7 @@ public sealed partial class DesignerItem : ContentControl
         // Elements that ElementCatalog reports as built in get round stroke ends and other paths
         // get flat ones, while joins are always round.
         bool isBuiltInElement = ElementCatalog.IsBuiltInElement(Model);
-        var path = new Path
+        return new Path
         {
             Data = Geometry.Parse(geometryData),
             Stretch = Stretch.Fill,
@@ -260,7 +260,6 @@ public sealed partial class DesignerItem : ContentControl
             StrokeStartLineCap = isBuiltInElement ? PenLineCap.Round : PenLineCap.Flat,
             StrokeEndLineCap = isBuiltInElement ? PenLineCap.Round : PenLineCap.Flat
         };
-        return path;
     }
 
     private void BuildHandles()

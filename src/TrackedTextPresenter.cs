@@ -1063,10 +1063,9 @@ internal sealed class TrackedTextPresenter : FrameworkElement
         // Advance comes from the stored point value converted to dips when one exists, otherwise
         // from the height, and is at least 1. CaretStart and CaretEnd fall back from glyph
         // pointers to the supplied empty caret, then to the paragraph start.
-        var line = new LineLayout { Glyphs = glyphs, Paragraph = paragraph, IsLastInParagraph = last, Width = width, NaturalHeight = naturalHeight, Baseline = baseline, Height = Math.Max(1, height), Advance = Math.Max(1, lineAdvancePt is null ? height : Units.PtToDip(lineAdvancePt.Value)), UsesSourceLineBox = lineAdvancePt is not null, Indexed = indexed, AvailableWidth = available, FirstLine = first,
+        return new LineLayout { Glyphs = glyphs, Paragraph = paragraph, IsLastInParagraph = last, Width = width, NaturalHeight = naturalHeight, Baseline = baseline, Height = Math.Max(1, height), Advance = Math.Max(1, lineAdvancePt is null ? height : Units.PtToDip(lineAdvancePt.Value)), UsesSourceLineBox = lineAdvancePt is not null, Indexed = indexed, AvailableWidth = available, FirstLine = first,
             CaretStart = glyphs.FirstOrDefault()?.Start ?? emptyCaret ?? paragraph.Paragraph?.ContentStart,
             CaretEnd = glyphs.LastOrDefault()?.End ?? emptyCaret ?? paragraph.Paragraph?.ContentStart };
-        return line;
     }
 
     private LineLayout CreateEmptyLine(ParagraphSpec paragraph, double contentWidth, bool last)
