@@ -479,7 +479,7 @@ public sealed partial class DesignerItem : ContentControl
         // recorded 250 gives 100 per side, and NaN or -3 gives 0.
         double guide = Model.RichTextPagePaddingMm is double recordedPadding
             && double.IsFinite(recordedPadding) && recordedPadding >= 0
-            ? Math.Min(recordedPadding, 100) : 0;
+            ? Math.Min(recordedPadding, RichTextParagraphMetricStorage.MaximumPagePaddingMm) : 0;
         return new TextLayoutOriginModel { Mode = TextLayoutOriginMode.Shared,
             PageLeftMm = guide, PageTopMm = guide, PageRightMm = guide, PageBottomMm = guide };
     }

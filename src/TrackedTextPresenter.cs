@@ -1179,7 +1179,7 @@ internal sealed class TrackedTextPresenter : FrameworkElement
             if (character is '\t' or '\v' or '\f' or '\u0085' or '\u2028' or '\u2029')
                 return false;
             if (character is '\r' or '\n') { lineLength = 0; continue; }
-            if (++lineLength > 9_600)
+            if (++lineLength > IndexedTrackedTextLine.MaximumSourceLength)
                 return false;
         }
         return true;
